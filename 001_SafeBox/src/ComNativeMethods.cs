@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
@@ -18,6 +19,38 @@ internal sealed class ComNativeMethods
     public static uint ThreadFlags;
     public static int ComRefCount;
     public static int ComLockCount;
+    /// <summary>
+    /// The thread that runs the message loop; Main sets it.
+    /// </summary>
+    public static uint MainThreadId;
+
+    // fh/fj count objects created and finalized, an/ao count LockServer(true/false).
+    public static void fh()
+    {
+        Interlocked.Increment(ref ComRefCount);
+    }
+    public static void fj()
+    {
+        Interlocked.Decrement(ref ComRefCount);
+    }
+    public static void an()
+    {
+        Interlocked.Increment(ref ComLockCount);
+    }
+    public static void ao()
+    {
+        Interlocked.Decrement(ref ComLockCount);
+    }
+    /// <summary>
+    /// Ends the message loop (WM_QUIT) once no object and no lock is left.
+    /// </summary>
+    public static void fk()
+    {
+        if (ComRefCount <= 0 && ComLockCount <= 0)
+        {
+            PostThreadMessage(MainThreadId, 0x0012, UIntPtr.Zero, IntPtr.Zero);
+        }
+    }
     /// <summary>
     /// Returns an HRESULT. Zero means this call initialized COM on the thread, and each successful
     /// call must be paired with CoUninitialize.

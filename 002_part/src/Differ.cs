@@ -44,6 +44,35 @@ public partial class Differ
             {
                 Clear();
             }
+
+            public void Clear()
+            {
+                sumA = sumB = count = 0;
+            }
+
+            // Adds a byte at the end of the window, as adler32 does.
+            public void Feed(byte b)
+            {
+                sumA += (UInt64)(b + 31);
+                sumB += sumA;
+                count++;
+            }
+
+            // Moves the window one byte on: byteIn enters at the end, byteOut leaves at the start.
+            public void Dump(byte byteIn, byte byteOut)
+            {
+                unchecked
+                {
+                    sumA = sumA + byteIn - byteOut;
+                    sumB = sumB - count * (UInt64)(byteOut + 31) + sumA;
+                }
+            }
+
+            // Equals adler32 of the current window.
+            public UInt64 Value()
+            {
+                return (sumA & 0xffff) + ((sumB & 0xffff) << 16);
+            }
         }
 
         /// <summary>

@@ -44,7 +44,9 @@ public class SynchObjectInfo
         None         = 0,
         Size         = 1,
         LastModified = 2,
-        Md5          = 4
+        Md5          = 4,
+        Name         = 8,
+        All          = Size | LastModified | Md5
     }
 
     public string name;

@@ -11,9 +11,6 @@ using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Ionic.Zip;
-using AWCore.Utilities;
-using BoxCore;
-using BoxCore.CommonInterface;
 
 public class SafeBoxRawStorage : IObjectStorage, IDisposable
 {
@@ -248,7 +245,7 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
 
         // Only the first match is requested and returned.
         if (amazon.List(name, out names, out sizes, out ETags, 1))
-            return new SynchObjectInfo(names[0], sizes[0], default(DateTime), ETags[0], SynchObjectInfo.InfoType.NAME | SynchObjectInfo.InfoType.SIZE | SynchObjectInfo.InfoType.MD5);
+            return new SynchObjectInfo(names[0], sizes[0], default(DateTime), ETags[0], SynchObjectInfo.InfoType.Name | SynchObjectInfo.InfoType.Size | SynchObjectInfo.InfoType.Md5);
         else                        
             return null;
     }
@@ -264,6 +261,14 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
         amazon.DeleteObject(req);
     }
     
+    /// <summary>
+    /// What is written to the returned stream is stored as the object when the stream is closed.
+    /// </summary>
+    public Stream CreateObjectStream(string name)
+    {
+        return new ObjectWriteStream(this, name);
+    }
+
     public virtual void DeleteObject(string name, bool isDir=false)
     {
         RawDeleteObject(name);
@@ -639,6 +644,28 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
     /// Cancel context that also closes the stream being uploaded, so a blocked write fails
     /// promptly.
     /// </summary>
+    private sealed class ObjectWriteStream : MemoryStream
+    {
+        SafeBoxRawStorage storage;
+        string name;
+        public ObjectWriteStream(SafeBoxRawStorage storage, string name)
+        {
+            this.storage = storage;
+            this.name = name;
+        }
+        public override void Close()
+        {
+            // Stores once, on the first close.
+            if (storage != null)
+            {
+                SafeBoxRawStorage target = storage;
+                storage = null;
+                Position = 0;
+                target.PutObject(name, this);
+            }
+            base.Close();
+        }
+    }
     private sealed class StreamCancelContext : CancelContext
     {
         Stream streamToClose;
@@ -664,6 +691,6 @@ public class SafeBoxRawStorageObject : SynchObjectInfo
         this.name = name;
         this.size = size;
         this.md5 = ETag;
-        this.infoTypeMask = SynchObjectInfo.InfoType.NAME | SynchObjectInfo.InfoType.SIZE | SynchObjectInfo.InfoType.MD5;     
+        this.infoTypeMask = SynchObjectInfo.InfoType.Name | SynchObjectInfo.InfoType.Size | SynchObjectInfo.InfoType.Md5;     
     }
 }

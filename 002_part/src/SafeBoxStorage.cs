@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Ionic.Zip;
 using Amazon.S3;
 using Amazon.S3.Model;
-using Amazon.S3.Util;
 
 /// <summary>
 /// This is a SafeBox backend implemented on top of the RawStorage Amazon S3 backend.
@@ -34,6 +33,13 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
     # region Private Members
     private readonly byte FILE_OBJECT_FLAGS_STANDARD = 6;
+    // Every file object's name starts with this prefix; callers cut it off with Substring(5).
+    public const string FILE_PREFIX = "%(fs)";
+    // The account key objects: FILE_NAME is written by CreateEncryptionFile, FILE_NAME_NEW is read first.
+    public const string FILE_NAME = "%(key)";
+    public const string FILE_NAME_NEW = "%(newkey)";
+    public const string SIGNATURE_MARKER = "application/x-safebox-signature";
+    public const string DECRYPT_ERROR = "The data could not be decrypted.";
 	
     private System.Random rnd = new System.Random((int)DateTime.Now.Ticks);
     private byte[] m_encryptionkey = null;

@@ -268,19 +268,19 @@ namespace SafeBox
 				if (!r.IsDBNull(4))
 				{
 					size = r.GetInt64(4);
-					it |= SynchObjectInfo.InfoType.size;
+					it |= SynchObjectInfo.InfoType.Size;
 				}
 
 				if (!r.IsDBNull(5))
 				{
 					lastModified = r.GetDateTime(5);
-					it |= SynchObjectInfo.InfoType.lastModified;
+					it |= SynchObjectInfo.InfoType.LastModified;
 				}
 
 				if (!r.IsDBNull(6))
 				{
 					md5 = r.GetString(6);
-					it |= SynchObjectInfo.InfoType.md5;
+					it |= SynchObjectInfo.InfoType.Md5;
 				}
 
 				Utils.DbgOut("Adding " + storageName + name + ": syncId=" + syncId.ToString() +
@@ -342,11 +342,11 @@ namespace SafeBox
 			SQLiteCommand	cmd;
 			// Each value whose flag is missing from infoTypeMask is written as NULL, and reading
 			// the row back leaves that flag cleared.
-			string			size = ((trackingInfo.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.size) != 0) ?
+			string			size = ((trackingInfo.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Size) != 0) ?
 				trackingInfo.objectInfo.size.ToString() : "NULL";
-			string			lastUpdated = ((trackingInfo.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.lastModified) != 0) ?
+			string			lastUpdated = ((trackingInfo.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.LastModified) != 0) ?
 				'"' + trackingInfo.objectInfo.lastModified.ToString(Utils.DateTimeFormat) + '"' : "NULL";
-			string			md5 = ((trackingInfo.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.md5) != 0) ?
+			string			md5 = ((trackingInfo.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) != 0) ?
 				"@md5" : "NULL";
 
 			cmd = dc.CreateCommand();
@@ -412,19 +412,19 @@ namespace SafeBox
 			if (!r.IsDBNull(4))
 			{
 				size = r.GetInt64(4);
-				it |= SynchObjectInfo.InfoType.size;
+				it |= SynchObjectInfo.InfoType.Size;
 			}
 
 			if (!r.IsDBNull(5))
 			{
 				lastModified = r.GetDateTime(5);
-				it |= SynchObjectInfo.InfoType.lastModified;
+				it |= SynchObjectInfo.InfoType.LastModified;
 			}
 
 			if (!r.IsDBNull(6))
 			{
 				md5 = r.GetString(6);
-				it |= SynchObjectInfo.InfoType.md5;
+				it |= SynchObjectInfo.InfoType.Md5;
 			}
 
 			r.Close();

@@ -596,7 +596,7 @@ namespace SafeBox
 
             try
             {
-                source.GetObject(source_name, ref objStream, ref props, ref fileAttr);
+                source.GetObject(source_name, out objStream, out props, out fileAttr);
 
                 // I see no reason to make this async. If we need it to be async later it should be relatively easy to put this into a backgroundworker.
                 target.PutObject(target_name, objStream, props, ref operation.cancelContext, fileAttr);
@@ -685,7 +685,7 @@ namespace SafeBox
             //  DELETE
             //
             //=============================================================================
-            if (op.changeType == ObjectChangeType.Removed)
+            if (op.changeType == ObjectChangeType.Deleted)
             {
                 try
                 {
@@ -796,7 +796,7 @@ namespace SafeBox
                 // existing object is recorded so that its checksum can be compared below.
                 if (target_tracker == null)
                 {
-                    SynchObjectInfo t = op.targetStorage.GetObjectInformation(op.targetPath, SynchObjectInfo.InfoType.MD5);
+                    SynchObjectInfo t = op.targetStorage.GetObjectInformation(op.targetPath, SynchObjectInfo.InfoType.Md5);
 
                     if (t != null)
                     {
@@ -810,15 +810,15 @@ namespace SafeBox
                 // and the lastModified difference has a seconds component of 0. The component
                 // ranges from 0 to 59 and ignores minutes. Otherwise the full info is fetched from
                 // the source.
-                if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) == 0)
+                if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) == 0)
                 {
                     if (source_tracker != null &&
                             (source_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.All) == SynchObjectInfo.InfoType.All &&
-                            (op.objectInfo.infoTypeMask & (SynchObjectInfo.InfoType.SIZE | SynchObjectInfo.InfoType.LASTMODIFIED)) == (SynchObjectInfo.InfoType.SIZE | SynchObjectInfo.InfoType.LASTMODIFIED) &&
+                            (op.objectInfo.infoTypeMask & (SynchObjectInfo.InfoType.Size | SynchObjectInfo.InfoType.LastModified)) == (SynchObjectInfo.InfoType.Size | SynchObjectInfo.InfoType.LastModified) &&
                             source_tracker.objectInfo.size == op.objectInfo.size &&
                             (source_tracker.objectInfo.lastModified - op.objectInfo.lastModified).Seconds == 0)
                     {
-                        op.objectInfo.infoTypeMask |= SynchObjectInfo.InfoType.MD5;
+                        op.objectInfo.infoTypeMask |= SynchObjectInfo.InfoType.Md5;
                         op.objectInfo.md5 = source_tracker.objectInfo.md5;
                     }
                     else
@@ -826,17 +826,17 @@ namespace SafeBox
                         SynchObjectInfo newInf = op.sourceStorage.GetObjectInformation(op.objectInfo.name, SynchObjectInfo.InfoType.All);
                         if (newInf != null)
                         {
-                            if ((newInf.infoTypeMask & SynchObjectInfo.InfoType.MD5) != 0)
+                            if ((newInf.infoTypeMask & SynchObjectInfo.InfoType.Md5) != 0)
                             {
                                 op.objectInfo.md5 = newInf.md5;
                             }
 
-                            if ((newInf.infoTypeMask & SynchObjectInfo.InfoType.SIZE) != 0)
+                            if ((newInf.infoTypeMask & SynchObjectInfo.InfoType.Size) != 0)
                             {
                                 op.objectInfo.size = newInf.size;
                             }
 
-                            if ((newInf.infoTypeMask & SynchObjectInfo.InfoType.LASTMODIFIED) != 0)
+                            if ((newInf.infoTypeMask & SynchObjectInfo.InfoType.LastModified) != 0)
                             {
                                 op.objectInfo.lastModified = newInf.lastModified;
                             }
@@ -848,7 +848,7 @@ namespace SafeBox
 
                 // Without a checksum, nothing can be compared, so the item is left for a later
                 // event or rescan.
-                if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) == 0)
+                if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) == 0)
                 {
                     return;
                 }
@@ -865,13 +865,13 @@ namespace SafeBox
                     // A tracked target with no checksum is checked again. If the object is gone
                     // from the target, it is copied. If it exists but still has no checksum, any
                     // copy becomes a side copy.
-                    if ((target_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) == 0)
+                    if ((target_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) == 0)
                     {
-                        SynchObjectInfo targetFileInfo = op.targetStorage.GetObjectInformation(target_tracker.objectInfo.name, SynchObjectInfo.InfoType.MD5);
+                        SynchObjectInfo targetFileInfo = op.targetStorage.GetObjectInformation(target_tracker.objectInfo.name, SynchObjectInfo.InfoType.Md5);
 
                         if (targetFileInfo != null)
                         {
-                            if ((targetFileInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) != 0)
+                            if ((targetFileInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) != 0)
                             {
                                 target_tracker.objectInfo.md5 = targetFileInfo.md5;
                             }
@@ -886,8 +886,8 @@ namespace SafeBox
                         }
                     }
 
-                    if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) != 0 &&
-                        (target_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) != 0 &&
+                    if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) != 0 &&
+                        (target_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) != 0 &&
                         (op.objectInfo.md5.ToLower() != target_tracker.objectInfo.md5.ToLower()))
                     {
                         copyItem = true;
@@ -897,7 +897,7 @@ namespace SafeBox
                         // tracker last recorded for the source, the target changed on its own,
                         // which is a conflict.
                         if (source_tracker != null &&
-                            (source_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.MD5) != 0 &&
+                            (source_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) != 0 &&
                             source_tracker.objectInfo.md5.ToLower() != target_tracker.objectInfo.md5.ToLower())
                         {
                             ageTracker = false;
@@ -1268,7 +1268,7 @@ namespace SafeBox
             foreach (ObjectStorageTracker.ObjectTrackingInfo objectInfo in lostObjects)
             {
                 Utils.DbgOut("clean_sync detected missing object: " + index.ToString() + "  " + objectInfo.objectInfo.name, null, false);
-                ObjectChanged(syncLocations[index].storage, objectInfo.objectInfo, ObjectChangeType.Removed);
+                ObjectChanged(syncLocations[index].storage, objectInfo.objectInfo, ObjectChangeType.Deleted);
             }
 
             tracker.DeleteEntriesOlderThan(syncId, index, SyncTime);
@@ -1302,7 +1302,7 @@ namespace SafeBox
             foreach (SynchObjectInfo objectInfo in objects)
             {
                 numItems++;
-                ObjectChanged(syncLocations[syncId].storage, objectInfo, ObjectChangeType.Added, true);
+                ObjectChanged(syncLocations[syncId].storage, objectInfo, ObjectChangeType.Created, true);
             }
 
             return numItems;

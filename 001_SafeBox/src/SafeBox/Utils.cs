@@ -60,6 +60,11 @@ namespace SafeBox
 
         public static readonly DateTime time1970 = new DateTime(1970, 1, 1);
 
+        /// <summary>
+        /// Tracker dates are stored as text in this format, which sorts in time order.
+        /// </summary>
+        public const string DateTimeFormat = @"yyyy-MM-dd HH\:mm\:ss.fff";
+
         public static bool isTracingOn = false;
         public static string traceFilePathPrefix = string.Empty;
 

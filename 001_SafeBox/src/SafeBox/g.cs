@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices.ComTypes;
-using BDCHWrapper;
 using System.IO;
 using System.Security.Cryptography;
 using Amazon;
