@@ -22,4 +22,22 @@ public class DifferTests
         Assert.Equal(newFile, patched.ToArray());
         Assert.True(delta.Length < newFile.Length / 10, "delta is " + delta.Length + " bytes");
     }
+
+    [Fact]
+    public void DamagedSignatureOrDeltaIsRejected()
+    {
+        byte[] file = new byte[20000];
+        new Random(2).NextBytes(file);
+        MemoryStream signature = new MemoryStream();
+        new Differ().GenerateSignature(new MemoryStream(file), 32, 16, signature);
+        MemoryStream delta = new MemoryStream();
+        new Differ().GenerateDelta(new MemoryStream(file), signature, delta);
+
+        byte[] badHeader = signature.ToArray();
+        badHeader[0] ^= 1;
+        Assert.Throws<Exception>(() => new Differ().GenerateDelta(new MemoryStream(file), new MemoryStream(badHeader), new MemoryStream()));
+        byte[] badDelta = delta.ToArray();
+        badDelta[1] ^= 1;
+        Assert.Throws<Exception>(() => new PatchStream(new MemoryStream(file), new MemoryStream(badDelta)).CopyTo(new MemoryStream()));
+    }
 }

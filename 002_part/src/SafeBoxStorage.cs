@@ -96,6 +96,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
             RijndaelManaged cipher = new RijndaelManaged();
             cipher.Padding = PaddingMode.Zeros;
             cipher.KeySize = 128;
+            // The initial vector is 32 bytes, so the block is 256 bits, as in CreateEncryptionFile.
+            cipher.BlockSize = 256;
 
             string obfuscationSalt = SafeBoxStorage.obfuscation;
             string obfuscationInitialVector = SafeBoxStorage.obfuscationIV;
@@ -309,7 +311,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
         // List all objects with this prefix. If there are several versions
         // there may be many. We are only going to keep track of the original files.
-        SynchObjectInfo[] objects = base.ListObjects(key);
+        SynchObjectInfo[] objects = base.ListObjects(key + ".{");
 
         // Iterate the list and only keep files
         List<VersionedObject> objectList = new List<VersionedObject>(objects.Length/2);
@@ -617,7 +619,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         try
         {
             SynchObjectInfo[] objects = null;
-            objects = base.ListObjects(name);
+            objects = base.ListObjects(name + ".{");
             string[] objectList = new string[objects.Length];
 
             for (int i = 0; i < objects.Length; i++)
@@ -761,7 +763,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         try
         {
             SynchObjectInfo[] objects = null;
-            objects = base.ListObjects(name);
+            objects = base.ListObjects(name + ".{");
             LatestObjectInfo(objects, out file, out diffFile);
             if (file == null)
             {
@@ -926,7 +928,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
             }
         }
 
-        this.UndeleteObject(name);
+        this.UndeleteObject(name.Substring(FILE_PREFIX.Length));
     }
 
     // Meta-object management - this is generic and handles various ways to meta. Right now only deleting
@@ -946,8 +948,9 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
         if (isDir)
         {
-            if (!name.EndsWith(".versions"))
-                name += ".versions";
+            // A folder's files are the objects under "name/".
+            if (!name.EndsWith("/"))
+                name += "/";
             SynchObjectInfo[] objects = base.ListObjects(name);
             foreach (SynchObjectInfo info in objects)
             {
@@ -1046,7 +1049,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
     {
         int i;
         name = FILE_PREFIX + name;
-        SynchObjectInfo[] objectsTemp = base.ListObjects(name);
+        SynchObjectInfo[] objectsTemp = base.ListObjects(name + ".{");
 
         string[] objects = new string[objectsTemp.Length];
         for (i = 0; i < objectsTemp.Length; i++)
@@ -1156,7 +1159,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         }
 
         // Always make sure the file is marked as un-deleted
-        UndeleteObject(name);
+        UndeleteObject(name.Substring(FILE_PREFIX.Length));
     }
 
     /// <summary>
@@ -1412,7 +1415,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
     public override SynchObjectInfo GetObjectInformation(string name, SynchObjectInfo.InfoType infoTypeMask)
     {
         name = FILE_PREFIX + name;
-        SynchObjectInfo[] objects = base.ListObjects(name);
+        SynchObjectInfo[] objects = base.ListObjects(name + ".{");
         if (objects.Length == 0)
             return null;
 
@@ -2062,6 +2065,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         RijndaelManaged cipher = new RijndaelManaged();
         cipher.Padding = PaddingMode.Zeros;
         cipher.KeySize = 128;
+        // The initial vector is 32 bytes, so the block is 256 bits, as in LoadEncryptionKey.
+        cipher.BlockSize = 256;
 
         string obfuscatedSalt = SafeBoxStorage.obfuscation;
         string obfuscatedInitialVector = SafeBoxStorage.obfuscationIV;
