@@ -462,7 +462,7 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
         ObjectRenamedHandler onRenamed = renamedEventHandlers;
         // A trailing separator makes TraverseTree list everything inside the renamed folder
         // instead of matching names that start with the folder name.
-        string[] paths = TraverseTree(e.FullPath.EndsWith(@"\") ? e.FullPath : e.FullPath + @"\", 
+        string[] paths = TraverseTree(e.FullPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? e.FullPath : e.FullPath + Path.DirectorySeparatorChar, 
                                       SearchOption.AllDirectories);
         foreach (string newPath in paths) {
             // Each old path is rebuilt by swapping the new folder root for the old one; for
@@ -508,7 +508,7 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
         // The last path part is a name filter, so "C:\d\ab" lists items starting with "ab" inside
         // C:\d, and "C:\d\" lists everything.
         string pattern = Path.GetFileName(prefix) + '*';
-        prefix = prefix.Substring(0, prefix.LastIndexOf('\\') + 1);
+        prefix = prefix.Substring(0, prefix.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
         List<string> files = new List<string>(1000);
         Stack<string> stack = new Stack<string>(20);

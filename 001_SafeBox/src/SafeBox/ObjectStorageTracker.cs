@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.Data.SQLite;
@@ -104,6 +105,7 @@ namespace SafeBox
 			syncId = -1;
 
 			int				maxIdFound = 0;
+			List<int>		idsFound = new List<int>();
 			SQLiteCommand	cmd = dc.CreateCommand();
 			cmd.CommandText = "SELECT * FROM `syncs`";
 
@@ -113,10 +115,7 @@ namespace SafeBox
 			{
 				int idFound = r.GetInt32(0);
 
-				// Counts up from 0 while each row's id equals the count so far; with rows 0, 1, 2
-				// the new id is 3, and with rows 0, 2 it is 1.
-				if (maxIdFound == idFound)
-					maxIdFound++;
+				idsFound.Add(idFound);
 
 				string	currentStorage0 = r.GetString(1);
 				string	currentStorage1 = r.GetString(2);
@@ -138,6 +137,11 @@ namespace SafeBox
 				newSyncId = false;
 			else
 			{
+				// The lowest id not in use; rows come in the order they were written, not by id, so
+				// with rows 0, 1, 2 the new id is 3, and with rows 0, 2 it is 1.
+				while (idsFound.Contains(maxIdFound))
+					maxIdFound++;
+
 				syncId = maxIdFound;
 				newSyncId = true;
 			}
@@ -352,13 +356,16 @@ namespace SafeBox
 			cmd = dc.CreateCommand();
 			cmd.CommandText = "INSERT OR REPLACE INTO `update_list` (`syncId`, `storageId`, `name`, `storage_name`, `size`, `lastModified`, `md5`, `updated`) " +
 				"VALUES (" + trackingInfo.syncId.ToString() + ", " + trackingInfo.storageId.ToString() +
-				", @name, " + size +
+				", @name, (SELECT CASE WHEN @storageId=0 THEN storage_0 ELSE storage_1 END FROM `syncs` WHERE syncId=@syncId), " + size +
 				", " + lastUpdated +
 				", " + md5 +
 				", " + '"' + DateTime.UtcNow.ToString(Utils.DateTimeFormat) + '"' + ");";
 
 			cmd.Parameters.Add(new SQLiteParameter("@name", trackingInfo.syncName));
 			cmd.Parameters.Add(new SQLiteParameter("@md5", trackingInfo.objectInfo.md5));
+			// storage_name is the sync's prefix on this storage side.
+			cmd.Parameters.Add(new SQLiteParameter("@storageId", trackingInfo.storageId));
+			cmd.Parameters.Add(new SQLiteParameter("@syncId", trackingInfo.syncId));
 
 			Utils.DbgOut("Updating storage_name: " + trackingInfo.objectInfo.name + "; storageId=" +
 				trackingInfo.storageId.ToString() + "; syncId=" + trackingInfo.syncId.ToString() + ", cmd=" +
@@ -442,8 +449,8 @@ namespace SafeBox
 			{
 				using (SQLiteCommand	cmd = dc.CreateCommand())
 				{
-					SQLiteParameter		p1 = new SQLiteParameter();
-					SQLiteParameter		p2 = new SQLiteParameter();
+					SQLiteParameter		p1 = new SQLiteParameter("@key");
+					SQLiteParameter		p2 = new SQLiteParameter("@value");
 
 					cmd.CommandText = "INSERT OR REPLACE INTO `properties` (`key`, `value`) VALUES (@key, @value);";
 					cmd.Parameters.Add(p1);
@@ -454,7 +461,9 @@ namespace SafeBox
 						p1.Value = properties.Keys[i];
 						// Only the first value of each key is stored; any further values under the
 						// same key are dropped.
-						p2.Value = properties.GetValues(i)[0];
+						// A key added with a null value has no values, and is stored as NULL.
+						string[] values = properties.GetValues(i);
+						p2.Value = (values == null) ? null : values[0];
 						cmd.ExecuteNonQuery();
 					}
 				}
@@ -473,7 +482,7 @@ namespace SafeBox
 
 			// key is the primary key, so each name appears once in the result.
 			while (r.Read())
-				ret.Add(r.GetString(0), r.GetString(1));
+				ret.Add(r.GetString(0), r.IsDBNull(1) ? null : r.GetString(1));
 
 			return ret;
 		}

@@ -137,7 +137,9 @@ namespace SafeBox
         }
         private StorageState[] syncLocations = new StorageState[2];
 
-        private UpdateProgressHandler updateProgress;
+        // Starts with a handler that does nothing, so that progress can be reported before anyone
+        // subscribes.
+        private UpdateProgressHandler updateProgress = delegate { };
         private string m_progressFilePath;
         private string m_progressFolderPath;
         private AutoResetEvent[] populationEvents;

@@ -404,15 +404,15 @@ namespace SafeBox
                 {
                     string tTmp = text;
                     // Both sides get a trailing backslash so C:\Data does not match C:\DataX\file.
-                    if (!tTmp.EndsWith(@"\"))
+                    if (!tTmp.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        tTmp += @"\";
+                        tTmp += Path.DirectorySeparatorChar;
                     }
 
                     string fLocal = match.local;
-                    if (!fLocal.EndsWith(@"\"))
+                    if (!fLocal.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        fLocal += @"\";
+                        fLocal += Path.DirectorySeparatorChar;
                     }
 
                     if (tTmp.ToLower().StartsWith(fLocal.ToLower()))
@@ -420,11 +420,11 @@ namespace SafeBox
                         // The prefix is removed case-insensitively; for local C:\Data, remote
                         // docs, C:\data\a\b.txt becomes docs/a/b.txt.
                         text = text.Remove(text.ToLower().IndexOf(match.local.ToLower()), match.local.Length);
-                        if (text.StartsWith(@"\"))
+                        if (text.StartsWith(Path.DirectorySeparatorChar.ToString()))
                         {
                             text = text.Remove(0, 1);
                         }
-                        text = text.Replace('\\', '/');
+                        text = text.Replace(Path.DirectorySeparatorChar, '/');
                         text = match.remote + @"/" + text;
 
                         return text;
@@ -460,9 +460,9 @@ namespace SafeBox
                         {
                             text = text.Remove(0, 1);
                         }
-                        text = text.Replace('/', '\\');
+                        text = text.Replace('/', Path.DirectorySeparatorChar);
                         // For remote docs, local C:\Data, docs/a/b.txt becomes C:\Data\a\b.txt.
-                        text = match.local + @"\" + text;
+                        text = match.local + Path.DirectorySeparatorChar + text;
 
                         // Keys with .. segments could resolve outside the local folder; such
                         // results are rejected with an empty string.
@@ -486,13 +486,13 @@ namespace SafeBox
         {
             try
             {
-                string fullBase = System.IO.Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? @"\" : baseFolder);
-                string trimmedBase = fullBase.TrimEnd('\\');
-                string fullPath = System.IO.Path.GetFullPath(path).TrimEnd('\\');
+                string fullBase = System.IO.Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? Path.DirectorySeparatorChar.ToString() : baseFolder);
+                string trimmedBase = fullBase.TrimEnd(Path.DirectorySeparatorChar);
+                string fullPath = System.IO.Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
 
                 // The appended backslash keeps C:\Data from accepting C:\DataX.
                 return string.Compare(fullPath, trimmedBase, StringComparison.OrdinalIgnoreCase) == 0 ||
-                    fullPath.StartsWith(trimmedBase + @"\", StringComparison.OrdinalIgnoreCase);
+                    fullPath.StartsWith(trimmedBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {

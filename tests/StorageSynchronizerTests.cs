@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Text;
+using System.Threading;
+using SafeBox;
+using Xunit;
+
+public class StorageSynchronizerTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "sbsync-" + Guid.NewGuid().ToString("N"));
+    readonly string localDir;
+    readonly string trackerDir;
+    readonly SafeBoxStorage storage = new SafeBoxStorage();
+    readonly LocalObjectStorage local = new LocalObjectStorage();
+    StorageSynchronizer engine;
+    readonly List<string> progress = new List<string>();
+
+    public StorageSynchronizerTests()
+    {
+        localDir = Path.Combine(root, "local");
+        trackerDir = Path.Combine(root, "tracker");
+        Directory.CreateDirectory(Path.Combine(localDir, "sub"));
+        Environment.SetEnvironmentVariable("SAFEBOX_SERVER_DIR", Path.Combine(root, "server"));
+        Environment.SetEnvironmentVariable("SAFEBOX_SERVER_QUOTA", null);
+        storage.Login("user", "secret", null);
+        storage.CreateEncryptionFile("user", "secret");
+        storage.LoadEncryptionKey();
+        File.WriteAllText(Path.Combine(localDir, "a.txt"), "local a");
+        File.WriteAllText(Path.Combine(localDir, "sub", "b.txt"), "local b");
+        storage.PutObject("box/r.txt", new MemoryStream(Encoding.ASCII.GetBytes("remote r")));
+    }
+
+    public void Dispose()
+    {
+        if (engine != null)
+            engine.Dispose();
+        local.Dispose();
+        storage.Dispose();
+        Directory.Delete(root, true);
+    }
+
+    void Start()
+    {
+        engine = new StorageSynchronizer(local, storage, trackerDir);
+        engine.UpdateProgress += delegate(string name, CURRENT_ACTION_TYPE type, CURRENT_ACTION_STAGE stage)
+        {
+            lock (progress)
+                progress.Add(type + " " + stage + " " + name);
+        };
+        engine.AddSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
+        WaitFor(() => Remote("box/a.txt") == "local a" && Remote("box/sub/b.txt") == "local b" && Local("r.txt") == "remote r");
+    }
+
+    static void WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 300 && !condition(); i++)
+            Thread.Sleep(100);
+        Assert.True(condition());
+    }
+
+    string Remote(string name)
+    {
+        Stream data;
+        NameValueCollection metadata;
+        storage.GetObject(name, out data, out metadata);
+        if (data == null)
+            return null;
+        using (StreamReader reader = new StreamReader(data))
+            return reader.ReadToEnd();
+    }
+
+    string Local(string name)
+    {
+        string path = Path.Combine(localDir, name);
+        try
+        {
+            return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    bool Reported(string entry)
+    {
+        lock (progress)
+            return progress.Contains(entry);
+    }
+
+    [Fact]
+    public void AddingTheSyncLocationUploadsAndDownloadsAndReportsEachAction()
+    {
+        Start();
+        string uploaded = Path.Combine(localDir, "sub", "b.txt");
+        string downloaded = Path.Combine(localDir, "r.txt");
+        WaitFor(() => Reported("UPLOAD END_SUCCESS " + uploaded) && Reported("DOWNLOAD END_SUCCESS " + downloaded));
+        Assert.True(Reported("UPLOAD START " + uploaded));
+        Assert.True(Reported("DOWNLOAD START " + downloaded));
+    }
+
+    [Fact]
+    public void LocalCreatesAndChangesAreUploaded()
+    {
+        Start();
+        File.WriteAllText(Path.Combine(localDir, "sub", "c.txt"), "new c");
+        File.WriteAllText(Path.Combine(localDir, "a.txt"), "changed a");
+        WaitFor(() => Remote("box/sub/c.txt") == "new c" && Remote("box/a.txt") == "changed a");
+        Assert.Equal(2, storage.ListVersions("box/a.txt").Count);
+    }
+
+    static List<string> Names(SynchObjectInfo[] infos)
+    {
+        List<string> names = new List<SynchObjectInfo>(infos).ConvertAll(info => info.name);
+        names.Sort(StringComparer.Ordinal);
+        return names;
+    }
+
+    [Fact]
+    public void LocalDeletesAreMarkedDeletedRemotely()
+    {
+        Start();
+        File.Delete(Path.Combine(localDir, "a.txt"));
+        WaitFor(() => storage.ListDeleted("box/").Length == 1);
+        Assert.Equal("box/a.txt", storage.ListDeleted("box/")[0].name);
+        Assert.Single(storage.ListVersions("box/a.txt"));
+    }
+
+    [Fact]
+    public void LocalRenamesAreRenamedRemotely()
+    {
+        Start();
+        // Mono's watcher reports this as a delete and a create.
+        File.Move(Path.Combine(localDir, "sub", "b.txt"), Path.Combine(localDir, "sub", "moved.txt"));
+        WaitFor(() => Names(storage.ListObjects("box/sub/")).Contains("box/sub/moved.txt") && storage.ListDeleted("box/sub/").Length == 1);
+        Assert.Equal(new List<string> { "box/sub/moved.txt" }, Names(storage.ListObjects("box/sub/")));
+
+        // Where the watcher reports renames, LocalObjectStorage hands them on like this.
+        engine.ObjectRenamed(local, new SynchObjectInfo(Path.Combine(localDir, "renamed.txt")), new SynchObjectInfo(Path.Combine(localDir, "a.txt")));
+        WaitFor(() => storage.ListVersions("box/renamed.txt").Count == 1);
+        Assert.Empty(storage.ListVersions("box/a.txt"));
+    }
+
+    [Fact]
+    public void RemoteDeletesAreDeletedLocallyAfterARescan()
+    {
+        Start();
+        storage.DeleteObject("box/sub/b.txt");
+        engine.SynchronizeNow();
+        WaitFor(() => Local(Path.Combine("sub", "b.txt")) == null);
+        Assert.Equal("local a", Local("a.txt"));
+    }
+
+    [Fact]
+    public void DisposeSavesTheStorageContextForTheNextEngine()
+    {
+        Start();
+        engine.Dispose();
+        engine = null;
+        string manifestId = storage.GetContextInformation()["currentManifestId"];
+
+        using (SafeBoxStorage nextStorage = new SafeBoxStorage())
+        {
+            nextStorage.Login("user", "secret", null);
+            StorageSynchronizer next = new StorageSynchronizer(new LocalObjectStorage(), nextStorage, trackerDir);
+            Assert.Equal(manifestId, nextStorage.GetContextInformation()["currentManifestId"]);
+            next.Dispose();
+        }
+    }
+
+    [Fact]
+    public void RemovedSyncLocationsAreNoLongerSynchronized()
+    {
+        Start();
+        engine.RemoveSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
+        File.WriteAllText(Path.Combine(localDir, "d.txt"), "not synchronized");
+        engine.SynchronizeNow();
+        Thread.Sleep(4000);
+        Assert.Null(Remote("box/d.txt"));
+    }
+}
