@@ -171,13 +171,25 @@ public class StorageSynchronizerTests : IDisposable
     }
 
     [Fact]
-    public void RemovedSyncLocationsAreNoLongerSynchronized()
+    public void RemovedSyncLocationsStopAndLaterOnesStillSync()
     {
-        Start();
-        engine.RemoveSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
+        for (int i = 0; i < 200; i++)
+            File.WriteAllText(Path.Combine(localDir, "sub", "f" + i + ".txt"), "f");
+        string prefix = localDir + Path.DirectorySeparatorChar;
+        engine = new StorageSynchronizer(local, storage, trackerDir);
+        engine.AddSyncLocation(prefix, "box/");
+        WaitFor(() => storage.ListObjects("box/sub/").Length > 0);
+
+        // Drops the rescan items still queued for it.
+        engine.RemoveSyncLocation(prefix, "box/");
         File.WriteAllText(Path.Combine(localDir, "d.txt"), "not synchronized");
-        engine.SynchronizeNow();
-        Thread.Sleep(4000);
+        Thread.Sleep(1000);
+        string other = Path.Combine(root, "other");
+        Directory.CreateDirectory(other);
+        File.WriteAllText(Path.Combine(other, "e.txt"), "synchronized");
+        engine.AddSyncLocation(other + Path.DirectorySeparatorChar, "other/");
+
+        WaitFor(() => Remote("other/e.txt") == "synchronized");
         Assert.Null(Remote("box/d.txt"));
     }
 }

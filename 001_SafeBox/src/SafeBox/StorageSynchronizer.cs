@@ -404,6 +404,12 @@ namespace SafeBox
                         if (node.Value.syncId == syncId)
                         {
                             todoList.Remove(node);
+
+                            // A dropped rescan item is no longer waited for by its side's next rescan.
+                            if (node.Value.isTrackerSync)
+                            {
+                                Interlocked.Decrement(ref populationCount[node.Value.sourceIndex]);
+                            }
                         }
                     }
 
