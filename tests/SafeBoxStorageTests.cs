@@ -196,6 +196,23 @@ public class SafeBoxStorageTests : IDisposable
     }
 
     [Fact]
+    public void ListedChangesReportTheNewestVersionOfEachFile()
+    {
+        byte[] id = { 1, 2, 3, 4 };
+        DateTime time = new DateTime(2026, 1, 1);
+        SynchObjectInfo newer = new SynchObjectInfo(storage.BuildComponentName(SafeBoxStorage.FILE_PREFIX + "docs/a.txt",
+            SafeBoxStorage.ComponentType.ObjectDifference, 6, time.AddHours(1), new byte[] { 0xBB }, id, id, 1, FileAttributes.Normal));
+        SynchObjectInfo older = new SynchObjectInfo(storage.BuildComponentName(SafeBoxStorage.FILE_PREFIX + "docs/a.txt",
+            SafeBoxStorage.ComponentType.ObjectData, 6, time, new byte[] { 0xAA }, id, id, 1, FileAttributes.Normal));
+        List<string> reported = new List<string>();
+        storage.Changed += (source, info, change) => reported.Add(info.name + " " + info.md5);
+
+        storage.ObjectsModifiedFilter(storage, new SynchObjectInfo[] { newer, older });
+
+        Assert.Equal(new List<string> { "docs/a.txt BB" }, reported);
+    }
+
+    [Fact]
     public void MissingObjectsAndVersionsGiveNoData()
     {
         Stream data;

@@ -221,6 +221,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 filtered.name = objectName.Substring(5);
                 filtered.md5 = ByteArrayToHex(objectMD5);
                 filtered.infoTypeMask = SynchObjectInfo.InfoType.Md5;
+                // Compared below to keep the newest version of each file.
+                filtered.lastModified = objectTimestamp;
 
                 if (!latestObjects.ContainsKey(objectName))
                     latestObjects.Add(objectName, filtered);
