@@ -95,13 +95,13 @@ namespace SafeBox
                             user.Attributes["username"].Value == client.USERNAME)
                         {
                             if (user.Attributes["plain-password"] != null &&
-                                user.Attributes["plain-password"].Value == "true")
+                                string.Compare(user.Attributes["plain-password"].Value, "true", true) == 0)
                             {
                                 client.passwordIsPlain = true;
                             }
 
                             if (user.Attributes["autosync"] != null &&
-                                user.Attributes["autosync"].Value == "false")
+                                string.Compare(user.Attributes["autosync"].Value, "false", true) == 0)
                             {
                                 client.autosync = false;
                             }
