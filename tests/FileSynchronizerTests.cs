@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Microsoft.Win32;
 using SafeBox;
 using Xunit;
@@ -78,13 +77,6 @@ public class FileSynchronizerTests : IDisposable
         return safeBox;
     }
 
-    static void WaitFor(Func<bool> condition)
-    {
-        for (int i = 0; i < 300 && !condition(); i++)
-            Thread.Sleep(100);
-        Assert.True(condition());
-    }
-
     static string Versions(FileSynchronizer safeBox, string name)
     {
         string[] ids = null, times = null;
@@ -153,7 +145,7 @@ public class FileSynchronizerTests : IDisposable
         Assert.Equal(SAFEBOX_ERROR.SB_ERROR_SUCCESS, safeBox.SynchNow());
 
         string file = Path.Combine(folder, "a.txt");
-        WaitFor(() => events.Has("OnWorkingNowChanged False "));
+        StorageSynchronizerTests.WaitFor(() => events.Has("OnWorkingNowChanged False "));
         Assert.True(events.Has("OnWorkingNowChanged True "));
         Assert.True(events.Has("UPLOAD START " + file + " -1"));
         Assert.True(events.Has("UPLOAD END_SUCCESS " + file + " -1"));
@@ -175,7 +167,7 @@ public class FileSynchronizerTests : IDisposable
     {
         FileSynchronizer safeBox = LoggedIn();
         safeBox.AddFolderToSynchList(folder, "docs");
-        WaitFor(() => Versions(safeBox, Path.Combine(folder, "a.txt")) == "1 version(s)");
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, Path.Combine(folder, "a.txt")) == "1 version(s)");
         string moved = Path.Combine(root, "moved");
         Directory.CreateDirectory(moved);
         File.WriteAllText(Path.Combine(moved, "b.txt"), "b");
@@ -183,7 +175,7 @@ public class FileSynchronizerTests : IDisposable
         Assert.Equal(SAFEBOX_ERROR.SB_ERROR_SUCCESS, safeBox.EditFolder(folder, moved, "archive"));
 
         Assert.True(events.Has("OnFolderEdited " + folder + " " + moved + " archive"));
-        WaitFor(() => Versions(safeBox, Path.Combine(moved, "b.txt")) == "1 version(s)");
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, Path.Combine(moved, "b.txt")) == "1 version(s)");
         Assert.Equal("archive", safeBox.folderMappings[0].remote);
         Assert.Equal(SAFEBOX_ERROR.SB_ERROR_LOCAL_FOLDER_NAME_INVALID, safeBox.EditFolder(folder, moved, "archive"));
     }
@@ -194,9 +186,9 @@ public class FileSynchronizerTests : IDisposable
         FileSynchronizer safeBox = LoggedIn();
         safeBox.AddFolderToSynchList(folder, "docs");
         string file = Path.Combine(folder, "a.txt");
-        WaitFor(() => Versions(safeBox, file) == "1 version(s)");
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "1 version(s)");
         File.WriteAllText(file, "version two");
-        WaitFor(() => Versions(safeBox, file) == "2 version(s)");
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "2 version(s)");
         Assert.Equal(1, safeBox.GetShellObjectStatus(file));
         Assert.Equal(0, safeBox.GetShellObjectStatus(Path.Combine(root, "elsewhere.txt")));
 
@@ -214,7 +206,7 @@ public class FileSynchronizerTests : IDisposable
         Assert.True(events.Has("RESTORE_PREV_VERSION START " + file + " 2"));
         Assert.True(events.Has("RESTORE_PREV_VERSION END_SUCCESS " + file + " 1"));
         Assert.True(events.Has("OnRestoredPreviousVersionComplete " + file + " SB_ERROR_SUCCESS"));
-        WaitFor(() => Versions(safeBox, file) == "3 version(s)");
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "3 version(s)");
 
         safeBox.DeleteFromSafeBox(file + "|" + copy);
         Assert.False(File.Exists(file));
@@ -239,7 +231,7 @@ public class FileSynchronizerTests : IDisposable
         FileSynchronizer safeBox = LoggedIn();
         safeBox.AddFolderToSynchList(folder, "docs");
 
-        WaitFor(() => events.Has("OnNotEnoughSpace docs/big.txt") && events.Has("OnWorkingNowChanged False " + file));
+        StorageSynchronizerTests.WaitFor(() => events.Has("OnNotEnoughSpace docs/big.txt") && events.Has("OnWorkingNowChanged False " + file));
         Assert.True(events.Has("REPORT_NOT_ENOUGH_SPACE UNKNOWN docs/big.txt -1"));
     }
 

@@ -54,7 +54,7 @@ public class SafeBoxStorageTests : IDisposable
         return copy.ToArray();
     }
 
-    static List<string> Names(SynchObjectInfo[] infos)
+    internal static List<string> Names(SynchObjectInfo[] infos)
     {
         List<string> names = new List<SynchObjectInfo>(infos).ConvertAll(info => info.name);
         names.Sort(StringComparer.Ordinal);

@@ -53,7 +53,7 @@ public class StorageSynchronizerTests : IDisposable
         WaitFor(() => Remote("box/a.txt") == "local a" && Remote("box/sub/b.txt") == "local b" && Local("r.txt") == "remote r");
     }
 
-    static void WaitFor(Func<bool> condition)
+    internal static void WaitFor(Func<bool> condition)
     {
         for (int i = 0; i < 300 && !condition(); i++)
             Thread.Sleep(100);
@@ -111,13 +111,6 @@ public class StorageSynchronizerTests : IDisposable
         Assert.Equal(2, storage.ListVersions("box/a.txt").Count);
     }
 
-    static List<string> Names(SynchObjectInfo[] infos)
-    {
-        List<string> names = new List<SynchObjectInfo>(infos).ConvertAll(info => info.name);
-        names.Sort(StringComparer.Ordinal);
-        return names;
-    }
-
     [Fact]
     public void LocalDeletesAreMarkedDeletedRemotely()
     {
@@ -134,8 +127,8 @@ public class StorageSynchronizerTests : IDisposable
         Start();
         // Mono's watcher reports this as a delete and a create.
         File.Move(Path.Combine(localDir, "sub", "b.txt"), Path.Combine(localDir, "sub", "moved.txt"));
-        WaitFor(() => Names(storage.ListObjects("box/sub/")).Contains("box/sub/moved.txt") && storage.ListDeleted("box/sub/").Length == 1);
-        Assert.Equal(new List<string> { "box/sub/moved.txt" }, Names(storage.ListObjects("box/sub/")));
+        WaitFor(() => SafeBoxStorageTests.Names(storage.ListObjects("box/sub/")).Contains("box/sub/moved.txt") && storage.ListDeleted("box/sub/").Length == 1);
+        Assert.Equal(new List<string> { "box/sub/moved.txt" }, SafeBoxStorageTests.Names(storage.ListObjects("box/sub/")));
 
         // Where the watcher reports renames, LocalObjectStorage hands them on like this.
         engine.ObjectRenamed(local, new SynchObjectInfo(Path.Combine(localDir, "renamed.txt")), new SynchObjectInfo(Path.Combine(localDir, "a.txt")));
