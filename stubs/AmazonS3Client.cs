@@ -136,8 +136,9 @@ namespace Amazon.S3
 
         public void PutObject(PutObjectRequest request)
         {
-            MemoryStream content = new MemoryStream();
-            request.InputStream.CopyTo(content);
+            MemoryStream stream = new MemoryStream();
+            request.InputStream.CopyTo(stream);
+            byte[] content = stream.ToArray();
             if (request.AutoCloseStream)
             {
                 request.InputStream.Close();
@@ -151,8 +152,8 @@ namespace Amazon.S3
                 {
                     throw new NotEnoughSpaceException("Not enough space for " + request.Key);
                 }
-                File.WriteAllBytes(path, content.ToArray());
-                File.WriteAllLines(path + ".key", new string[] { request.Key, Hex(MD5.Create().ComputeHash(content.ToArray())) });
+                File.WriteAllBytes(path, content);
+                File.WriteAllLines(path + ".key", new string[] { request.Key, Hex(MD5.Create().ComputeHash(content)) });
             }
         }
 
