@@ -122,6 +122,19 @@ public class StorageSynchronizerTests : IDisposable
     }
 
     [Fact]
+    public void ALocalDeleteOfAFileThatExistsIsNotCarriedOut()
+    {
+        Start();
+        // Mono raises a replaced file's Created and Deleted in either order; here Deleted comes last.
+        string path = Path.Combine(localDir, "a.txt");
+        engine.ObjectChanged(local, new SynchObjectInfo(path), ObjectChangeType.Modified);
+        engine.ObjectChanged(local, new SynchObjectInfo(path), ObjectChangeType.Deleted);
+        Thread.Sleep(5000);
+        Assert.Empty(storage.ListDeleted("box/"));
+        Assert.Equal("local a", Remote("box/a.txt"));
+    }
+
+    [Fact]
     public void LocalRenamesAreRenamedRemotely()
     {
         Start();

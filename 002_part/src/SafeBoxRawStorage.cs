@@ -640,10 +640,6 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
             return true;
         }
     }
-    /// <summary>
-    /// Cancel context that also closes the stream being uploaded, so a blocked write fails
-    /// promptly.
-    /// </summary>
     private sealed class ObjectWriteStream : MemoryStream
     {
         SafeBoxRawStorage storage;
@@ -666,6 +662,10 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
             base.Close();
         }
     }
+    /// <summary>
+    /// Cancel context that also closes the stream being uploaded, so a blocked write fails
+    /// promptly.
+    /// </summary>
     private sealed class StreamCancelContext : CancelContext
     {
         Stream streamToClose;

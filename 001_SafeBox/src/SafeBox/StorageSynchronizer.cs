@@ -693,7 +693,10 @@ namespace SafeBox
             //  DELETE
             //
             //=============================================================================
-            if (op.changeType == ObjectChangeType.Deleted)
+            // A replaced local file raises Deleted and Created in either order. A local delete
+            // whose file exists when it runs falls through to EVERYTHING ELSE as a change.
+            if (op.changeType == ObjectChangeType.Deleted
+                && !(op.sourceStorage.GetType() == typeof(LocalObjectStorage) && File.Exists(op.objectInfo.name)))
             {
                 try
                 {
