@@ -160,6 +160,29 @@ public class StorageSynchronizerTests : IDisposable
     }
 
     [Fact]
+    public void FilesDeletedWhileStoppedAreDeletedRemotelyAtTheNextStart()
+    {
+        Start();
+        engine.Dispose();
+        File.Delete(Path.Combine(localDir, "a.txt"));
+
+        // As at a start: new storages, the sync location added and a rescan asked for at once.
+        using (SafeBoxStorage nextStorage = new SafeBoxStorage())
+        {
+            nextStorage.Login("user", "secret", null);
+            nextStorage.LoadEncryptionKey();
+            engine = new StorageSynchronizer(new LocalObjectStorage(), nextStorage, trackerDir);
+            engine.AddSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
+            engine.SynchronizeNow();
+            WaitFor(() => storage.ListDeleted("box/").Length == 1);
+            Thread.Sleep(3000);
+            Assert.Null(Local("a.txt"));
+            engine.Dispose();
+            engine = null;
+        }
+    }
+
+    [Fact]
     public void DisposeSavesTheStorageContextForTheNextEngine()
     {
         Start();

@@ -1101,12 +1101,6 @@ namespace SafeBox
                     // (slot 1) rescans both sides.
                     if (event_id == 1 || event_id == WaitHandle.WaitTimeout || DateTime.Now.Subtract(lastSweep).TotalSeconds > 300)
                     {
-                        // The sweep times are pushed back before rescanning. If the rescan fails,
-                        // no sweep can treat current entries as older than a rescan that never
-                        // ran.
-                        repopulate_time[0] = DateTime.UtcNow.AddYears(-5);
-                        repopulate_time[1] = DateTime.UtcNow.AddYears(-5);
-
                         try
                         {
                             repopulateSync(0);
@@ -1258,8 +1252,9 @@ namespace SafeBox
 
         /// <summary>
         /// Entries for a side whose last touch is older than SyncTime were not found by the latest
-        /// rescan. They are queued as removals and then deleted from the tracker. syncId -1 is
-        /// passed by repopulateTracker. This does nothing while getBadItems is set for the side.
+        /// rescan. They are queued as removals, and the DELETE of each drops its tracker entries.
+        /// syncId -1 is passed by repopulateTracker. This does nothing while getBadItems is set for
+        /// the side.
         /// </summary>
         private void releaseItems(int syncId, int index, DateTime SyncTime)
         {
@@ -1274,15 +1269,11 @@ namespace SafeBox
                 }
             }
 
-            // There is a race condition in the removal from the tracker, but the worst case is that
-            //  we re-sweep in a few moments.
             foreach (ObjectStorageTracker.ObjectTrackingInfo objectInfo in lostObjects)
             {
                 Utils.DbgOut("clean_sync detected missing object: " + index.ToString() + "  " + objectInfo.objectInfo.name, null, false);
                 ObjectChanged(syncLocations[index].storage, objectInfo.objectInfo, ObjectChangeType.Deleted);
             }
-
-            tracker.DeleteEntriesOlderThan(syncId, index, SyncTime);
         }
 
         /*
