@@ -188,8 +188,8 @@ public class FileSynchronizerTests : IDisposable
         string file = Path.Combine(folder, "a.txt");
         StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "1 version(s)");
         File.WriteAllText(file, "version two");
-        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "2 version(s)");
-        Assert.Equal(1, safeBox.GetShellObjectStatus(file));
+        // An upload stores its version before its action ends, so the test waits for status 1 too.
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "2 version(s)" && safeBox.GetShellObjectStatus(file) == 1);
         Assert.Equal(0, safeBox.GetShellObjectStatus(Path.Combine(root, "elsewhere.txt")));
 
         string[] times = null, ids = null;
@@ -206,7 +206,7 @@ public class FileSynchronizerTests : IDisposable
         Assert.True(events.Has("RESTORE_PREV_VERSION START " + file + " 2"));
         Assert.True(events.Has("RESTORE_PREV_VERSION END_SUCCESS " + file + " 1"));
         Assert.True(events.Has("OnRestoredPreviousVersionComplete " + file + " SB_ERROR_SUCCESS"));
-        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "3 version(s)");
+        StorageSynchronizerTests.WaitFor(() => Versions(safeBox, file) == "3 version(s)" && safeBox.GetShellObjectStatus(file) == 1);
 
         safeBox.DeleteFromSafeBox(file + "|" + copy);
         Assert.False(File.Exists(file));

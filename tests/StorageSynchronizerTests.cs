@@ -154,8 +154,10 @@ public class StorageSynchronizerTests : IDisposable
     {
         Start();
         storage.DeleteObject("box/sub/b.txt");
-        engine.SynchronizeNow();
-        WaitFor(() => Local(Path.Combine("sub", "b.txt")) == null);
+        // A rescan asked for while the last one's items run or its sweep is pending is skipped, so
+        // the request is repeated every 5 s, which leaves the queued delete its 2.5 s wait.
+        int polls = 0;
+        WaitFor(() => { if (polls++ % 50 == 0) engine.SynchronizeNow(); return Local(Path.Combine("sub", "b.txt")) == null; });
         Assert.Equal("local a", Local("a.txt"));
     }
 
@@ -186,6 +188,8 @@ public class StorageSynchronizerTests : IDisposable
     public void DisposeSavesTheStorageContextForTheNextEngine()
     {
         Start();
+        // The storage's monitor stops first, so that no later pass changes the context saved.
+        storage.Dispose();
         engine.Dispose();
         engine = null;
         string manifestId = storage.GetContextInformation()["currentManifestId"];
