@@ -161,12 +161,20 @@ public class StorageSynchronizerTests : IDisposable
         Assert.Equal("local a", Local("a.txt"));
     }
 
-    [Fact]
-    public void FilesDeletedWhileStoppedAreDeletedRemotelyAtTheNextStart()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FilesDeletedWhileStoppedAreDeletedRemotelyAtTheNextStart(bool emptied)
     {
         Start();
         engine.Dispose();
         File.Delete(Path.Combine(localDir, "a.txt"));
+        // An emptied folder gives a rescan with nothing to queue, which sets its sweep at once.
+        if (emptied)
+        {
+            File.Delete(Path.Combine(localDir, "r.txt"));
+            Directory.Delete(Path.Combine(localDir, "sub"), true);
+        }
 
         // As at a start: new storages, the sync location added and a rescan asked for at once.
         using (SafeBoxStorage nextStorage = new SafeBoxStorage())
@@ -176,7 +184,7 @@ public class StorageSynchronizerTests : IDisposable
             engine = new StorageSynchronizer(new LocalObjectStorage(), nextStorage, trackerDir);
             engine.AddSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
             engine.SynchronizeNow();
-            WaitFor(() => storage.ListDeleted("box/").Length == 1);
+            WaitFor(() => storage.ListDeleted("box/").Length == (emptied ? 3 : 1));
             Thread.Sleep(3000);
             Assert.Null(Local("a.txt"));
             engine.Dispose();

@@ -1323,6 +1323,8 @@ namespace SafeBox
 
             if (populationEvents[syncId].WaitOne(0, false))
             {
+                // WaitOne took the pending sweep, so it is set again for the sweep to still run.
+                populationEvents[syncId].Set();
                 Utils.DbgOut("long running operation running must exit quickly.", null, false);
                 return;
             }
