@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 using SafeBox;
 using Xunit;
@@ -94,6 +97,12 @@ public class FileSynchronizerTests : IDisposable
 
         first.Shutdown();
         Assert.False(((ISafeBoxShell)first).IsLoggedIn());
+        // The stored credentials hold no digest of the password, and those saved with one still load.
+        byte[] credentials = Convert.FromBase64String(Utils.GetCredentials(Path.Combine(config, "SafeBox", "settings.xml")));
+        byte[] passwordDigest = MD5.Create().ComputeHash(Encoding.Unicode.GetBytes("pw"));
+        Assert.NotEqual(passwordDigest, credentials.Skip(128));
+        Buffer.BlockCopy(passwordDigest, 0, credentials, 128, 16);
+        Assert.Equal("pw", Utils.GetPasswordFromBase64Credentials(Convert.ToBase64String(credentials)));
 
         FileSynchronizer second = Start();
         Assert.True(second.IsLoggedIn());

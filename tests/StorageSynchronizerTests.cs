@@ -188,6 +188,65 @@ public class StorageSynchronizerTests : IDisposable
     }
 
     [Fact]
+    public void AChangeOfTheSameSizeMadeWhileStoppedIsUploadedAtTheNextStart()
+    {
+        Start();
+        engine.Dispose();
+        string path = Path.Combine(localDir, "a.txt");
+        DateTime written = File.GetLastWriteTimeUtc(path);
+        File.WriteAllText(path, "LOCAL A");
+        File.SetLastWriteTimeUtc(path, written.AddMinutes(1));
+
+        using (SafeBoxStorage nextStorage = new SafeBoxStorage())
+        {
+            nextStorage.Login("user", "secret", null);
+            nextStorage.LoadEncryptionKey();
+            engine = new StorageSynchronizer(new LocalObjectStorage(), nextStorage, trackerDir);
+            engine.AddSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
+            WaitFor(() => Remote("box/a.txt") == "LOCAL A");
+            engine.Dispose();
+            engine = null;
+        }
+    }
+
+    class SlowStorage : SafeBoxStorage
+    {
+        public readonly ManualResetEvent putStarted = new ManualResetEvent(false);
+
+        public override void PutObject(string name, Stream data, NameValueCollection metadata, ref CancelContext cancelContext, FileAttributes attributes)
+        {
+            putStarted.Set();
+            for (int i = 0; i < 600 && !cancelContext.IsCancelling; i++)
+                Thread.Sleep(100);
+            base.PutObject(name, data, metadata, ref cancelContext, attributes);
+        }
+    }
+
+    [Fact]
+    public void DisposeCancelsRunningUploadsAndRecordsNoneOfThem()
+    {
+        using (SlowStorage slow = new SlowStorage())
+        {
+            slow.Login("user", "secret", null);
+            slow.LoadEncryptionKey();
+            engine = new StorageSynchronizer(local, slow, trackerDir);
+            engine.AddSyncLocation(localDir + Path.DirectorySeparatorChar, "box/");
+            Assert.True(slow.putStarted.WaitOne(30000));
+
+            Thread disposing = new Thread(engine.Dispose);
+            disposing.Start();
+            Assert.True(disposing.Join(30000));
+            engine = null;
+        }
+        using (ObjectStorageTracker tracker = new ObjectStorageTracker(Path.Combine(trackerDir, "SafeBox.db")))
+        {
+            Assert.Null(tracker.GetObjectInformation(0, 1, "a.txt", true));
+            Assert.Null(tracker.GetObjectInformation(0, 1, "sub/b.txt", true));
+        }
+        Assert.Null(Remote("box/a.txt"));
+    }
+
+    [Fact]
     public void DisposeSavesTheStorageContextForTheNextEngine()
     {
         Start();

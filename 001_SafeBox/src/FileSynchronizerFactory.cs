@@ -37,10 +37,11 @@ sealed class FileSynchronizerFactory : ClassFactoryBase
         }
         catch (Exception e)
         {
-            // Every failure ends here. The exception is logged but not passed on, so the caller
-            // only sees a null pointer.
+            // Every failure ends here. The exception is logged and passed on, so the caller gets
+            // its HRESULT, such as E_NOINTERFACE, with a null pointer.
             ppvObject =IntPtr.Zero;
             Utils.DbgOut(ResourceStrings.GetString(1116389417), e);
+            throw;
         }
     }
     public FileSynchronizer Synchronizer;

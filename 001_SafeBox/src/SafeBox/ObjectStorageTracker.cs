@@ -239,6 +239,8 @@ namespace SafeBox
 				Utils.DbgOut("storage_name = " + r.GetString(0) + "|", null, false);
 			}
 
+			r.Close();
+
 			return (string[]) ret.ToArray(typeof(String));
 		}
 
@@ -407,7 +409,10 @@ namespace SafeBox
 			// null when no entry exists. If more than one row matches without regard to case, only
 			// the first is read.
 			if (!r.HasRows)
+			{
+				r.Close();
 				return null;
+			}
 
 			r.Read();
 
@@ -483,6 +488,8 @@ namespace SafeBox
 			// key is the primary key, so each name appears once in the result.
 			while (r.Read())
 				ret.Add(r.GetString(0), r.IsDBNull(1) ? null : r.GetString(1));
+
+			r.Close();
 
 			return ret;
 		}

@@ -252,8 +252,8 @@ namespace SafeBox
 
         /// <summary>
         /// Stops the dispatcher first, so that nothing new becomes active. It then cancels every
-        /// active item and waits up to five minutes per slot for all seven slots to come back. Only
-        /// after that are the storage context properties saved.
+        /// active item, waiting or running, and waits up to five minutes per slot for all seven
+        /// slots to come back. Only after that are the storage context properties saved.
         /// </summary>
         public void Dispose()
         {
@@ -268,17 +268,27 @@ namespace SafeBox
                     {
                         operation.waitHandle.Set();
                     }
+                    operation.cancelContext.Cancel();
                 }
             }
 
+            int slotsBack = 0;
             for (int i = 0; i < 7; i++)
             {
                 // Each successful wait takes one slot. Holding all seven means no operation is
                 // still running.
-                activeCount.WaitOne(300000, false);
+                if (activeCount.WaitOne(300000, false))
+                {
+                    slotsBack++;
+                }
             }
 
-            activeCount.Close();
+            // An operation still running gives its slot back when it ends, so the semaphore stays
+            // open for it.
+            if (slotsBack == 7)
+            {
+                activeCount.Close();
+            }
 
             for (int i = 0; i < syncLocations.Length; i++)
             {
@@ -609,6 +619,12 @@ namespace SafeBox
                 // I see no reason to make this async. If we need it to be async later it should be relatively easy to put this into a backgroundworker.
                 target.PutObject(target_name, objStream, props, ref operation.cancelContext, fileAttr);
 
+                // A cancelled put stores nothing, so the copy must not count as done.
+                if (operation.cancelContext.IsCancelled)
+                {
+                    throw new OperationCanceledException();
+                }
+
                 try
                 {
                     objStream.Close();
@@ -622,6 +638,11 @@ namespace SafeBox
             }
             catch (Exception e)
             {
+                if (objStream != null)
+                {
+                    objStream.Close();
+                }
+
                 Utils.DbgOut("Error synchronizing from source: " + source.ToString() + " to target: " + target.ToString() + "  Elapsed ms: "
                     + time.ElapsedMilliseconds + " File: " + target_name + "  Error: " + e.Message + e.StackTrace, null, false);
 
@@ -818,16 +839,15 @@ namespace SafeBox
                 }
 
                 // Without a source checksum, the tracker's checksum is reused only if size matches
-                // and the lastModified difference has a seconds component of 0. The component
-                // ranges from 0 to 59 and ignores minutes. Otherwise the full info is fetched from
-                // the source.
+                // and lastModified differs by less than a second. Otherwise the full info is
+                // fetched from the source.
                 if ((op.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.Md5) == 0)
                 {
                     if (source_tracker != null &&
                             (source_tracker.objectInfo.infoTypeMask & SynchObjectInfo.InfoType.All) == SynchObjectInfo.InfoType.All &&
                             (op.objectInfo.infoTypeMask & (SynchObjectInfo.InfoType.Size | SynchObjectInfo.InfoType.LastModified)) == (SynchObjectInfo.InfoType.Size | SynchObjectInfo.InfoType.LastModified) &&
                             source_tracker.objectInfo.size == op.objectInfo.size &&
-                            (source_tracker.objectInfo.lastModified - op.objectInfo.lastModified).Seconds == 0)
+                            Math.Abs((source_tracker.objectInfo.lastModified - op.objectInfo.lastModified).TotalSeconds) < 1)
                     {
                         op.objectInfo.infoTypeMask |= SynchObjectInfo.InfoType.Md5;
                         op.objectInfo.md5 = source_tracker.objectInfo.md5;
@@ -943,11 +963,11 @@ namespace SafeBox
 
                     if (!ageTracker)
                     {
-                        // ".rc" goes before the last dot: "docs/a.txt" becomes "docs/a.rc.txt".
-                        // With no dot it goes before the last character: "docs/readme" becomes
-                        // "docs/readm.rce".
+                        // ".rc" goes before the last dot of the file name: "docs/a.txt" becomes
+                        // "docs/a.rc.txt". With no dot it goes before the last character:
+                        // "docs/readme" becomes "docs/readm.rce".
                         int idx = target_name.LastIndexOf(".");
-                        if (idx < 0)
+                        if (idx < 0 || idx < target_name.LastIndexOf('/'))
                         {
                             idx = target_name.Length - 1;
                         }

@@ -316,8 +316,6 @@ namespace SafeBox
 
             MD5 scheme = new MD5CryptoServiceProvider();
 
-            byte[] part2 = scheme.ComputeHash(pass);
-
             // Encryption and decryption both open the same named key container, so credentials
             // only decrypt where that container holds the same key.
             CspParameters cp = new CspParameters();
@@ -326,8 +324,10 @@ namespace SafeBox
 
             aesRSA.ToXmlString(true);
             // The output is the RSA-OAEP block of the UTF-16 password followed by the 16-byte MD5
-            // of the same bytes; GetPasswordFromBase64Credentials splits it on that layout.
+            // of that block, which tells nothing of the password; GetPasswordFromBase64Credentials
+            // splits it on that layout.
             byte[] Password = aesRSA.Encrypt(pass, true);
+            byte[] part2 = scheme.ComputeHash(Password);
 
             byte[] returnValue = new byte[Password.Length + part2.Length];
             Buffer.BlockCopy(Password, 0, returnValue, 0, Password.Length);
@@ -358,10 +358,15 @@ namespace SafeBox
             byte[] password = aesRSA.Decrypt(part1, true);
 
             MD5 scheme = new MD5CryptoServiceProvider();
-            byte[] part22 = scheme.ComputeHash(password);
+            byte[] part22 = scheme.ComputeHash(part1);
+            // Credentials saved before hold the MD5 of the password instead of that of the block.
+            if (!System.Linq.Enumerable.SequenceEqual(part22, part2))
+            {
+                part22 = scheme.ComputeHash(password);
+            }
 
-            // The MD5 of the decrypted bytes must match the stored digest, otherwise null is
-            // returned rather than a garbled password.
+            // The MD5 of the RSA block, or of the decrypted bytes, must match the stored digest,
+            // otherwise null is returned rather than a garbled password.
             bool condition = true;
             for (int i = 0; i < part22.Length; ++i)
             {
@@ -572,12 +577,12 @@ namespace SafeBox
         }
 
         /// <summary>
-        /// Expects the timestamp as eight hex characters at index 45, where BuildFreshMetadata
+        /// Expects the timestamp as eight hex characters at index 52, where BuildFreshMetadata
         /// places it for current dates.
         /// </summary>
         public static DateTime GetDateTimeFromMetaData(string metadata)
         {
-            string lastChars = metadata.Substring(45, 8);
+            string lastChars = metadata.Substring(52, 8);
             int secondsSince1970 = int.Parse(lastChars, System.Globalization.NumberStyles.HexNumber);
             return time1970.AddSeconds(secondsSince1970);
         }
@@ -596,7 +601,7 @@ namespace SafeBox
         }
 
         /// <summary>
-        /// The fixed prefix is 45 characters, so the time hex starts at index 45 and a "0" follows.
+        /// The fixed prefix is 52 characters, so the time hex starts at index 52 and a "0" follows.
         /// </summary>
         public static string BuildFreshMetadata(DateTime time)
         {
