@@ -192,6 +192,8 @@ public class StorageSynchronizerTests : IDisposable
     {
         Start();
         engine.Dispose();
+        // Object names hold their time in whole seconds, so the new version comes a second later.
+        Thread.Sleep(1100);
         string path = Path.Combine(localDir, "a.txt");
         DateTime written = File.GetLastWriteTimeUtc(path);
         File.WriteAllText(path, "LOCAL A");
