@@ -276,11 +276,11 @@ namespace Amazon.S3.Model
         public Stream ResponseStream;
 
         /// <summary>
-        /// Leaves ResponseStream readable: SafeBoxRawStorage hands it out after the response is
-        /// disposed.
+        /// Closes ResponseStream, as the response of a real client does.
         /// </summary>
         public void Dispose()
         {
+            ResponseStream.Close();
         }
     }
 

@@ -69,6 +69,12 @@ public class SafeBoxStorageTests : IDisposable
             Assert.False(other.Login(user, "wrong", null));
             Assert.True(other.Login(user, "secret", null));
         }
+        // An account that holds no key object cannot give one.
+        using (SafeBoxStorage other = new SafeBoxStorage())
+        {
+            Assert.True(other.Login(user + "-new", "secret", null));
+            Assert.ThrowsAny<Exception>(() => other.LoadEncryptionKey());
+        }
     }
 
     [Fact]
@@ -152,6 +158,8 @@ public class SafeBoxStorageTests : IDisposable
         storage.PutObject("docs/sub/c.txt", new MemoryStream(Text(1000, 7)));
 
         storage.DeleteObject("docs/a.txt");
+        // A file deleted before does not stop the folder's delete.
+        storage.DeleteObject("docs/sub/b.txt");
         storage.DeleteObject("docs/sub", true);
 
         Assert.Empty(storage.ListObjects("docs/"));
@@ -204,12 +212,31 @@ public class SafeBoxStorageTests : IDisposable
             SafeBoxStorage.ComponentType.ObjectDifference, 6, time.AddHours(1), new byte[] { 0xBB }, id, id, 1, FileAttributes.Normal));
         SynchObjectInfo older = new SynchObjectInfo(storage.BuildComponentName(SafeBoxStorage.FILE_PREFIX + "docs/a.txt",
             SafeBoxStorage.ComponentType.ObjectData, 6, time, new byte[] { 0xAA }, id, id, 1, FileAttributes.Normal));
+        // With no one subscribed, nothing is reported.
+        storage.ObjectsModifiedFilter(storage, new SynchObjectInfo[] { new SynchObjectInfo(newer) });
+        storage.ObjectChangedFilter(storage, new SynchObjectInfo(older), ObjectChangeType.Modified);
         List<string> reported = new List<string>();
         storage.Changed += (source, info, change) => reported.Add(info.name + " " + info.md5);
 
         storage.ObjectsModifiedFilter(storage, new SynchObjectInfo[] { newer, older });
 
         Assert.Equal(new List<string> { "docs/a.txt BB" }, reported);
+    }
+
+    [Fact]
+    public void ListingsContinueAfterTheMarker()
+    {
+        foreach (string name in new[] { "docs/a.txt", "docs/b.txt", "docs/c.txt" })
+            storage.PutObject(name, new MemoryStream(Text(100, 13)));
+
+        Assert.Equal(new List<string> { "docs/b.txt", "docs/c.txt" }, Names(storage.ListObjects("docs/", "docs/b")));
+        using (SafeBoxRawStorage raw = new SafeBoxRawStorage())
+        {
+            raw.Login(user, "secret", null);
+            SynchObjectInfo[] page = raw.ListObjects(SafeBoxStorage.FILE_PREFIX + "docs/", SafeBoxStorage.FILE_PREFIX + "docs/b", true, 1);
+            Assert.Single(page);
+            Assert.StartsWith(SafeBoxStorage.FILE_PREFIX + "docs/b.txt.{", page[0].name);
+        }
     }
 
     [Fact]

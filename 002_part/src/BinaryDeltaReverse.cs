@@ -22,7 +22,8 @@ public class BinaryDeltaReverse
         // Patch the old file using a delta.
         public void Generate() 
         {
-            int code, len, i, l;
+            int code, len, l;
+            long i;
             byte[] data = new byte[1000000];
             byte[] bcnt = new byte[] { 1, 2, 4, 8 };
 
@@ -47,19 +48,18 @@ public class BinaryDeltaReverse
                     len = bcnt[code - 'A'];
                     if (delta.Read(data, 0, len) < len)
                         throw new Exception("Delta file corrupt.");
-                    i = (int)FromBytes(data, 0, len);
+                    i = (long)FromBytes(data, 0, len);
 
                     while (i > 0) 
                     {
                         // Copies in chunks of at most the buffer size, so a long insert needs no
                         // large allocation.
-                        l = i > data.Length ? data.Length : i;
+                        l = i > data.Length ? data.Length : (int)i;
                         if ((len = delta.Read(data, 0, l)) <= 0)
                             throw new Exception("Delta file corrupt.");
                         newData.Write(data, 0, len);
-                        // Subtracts the requested chunk, not the bytes actually read, so a short
-                        // read ends the loop early with less data written.
-                        i -= l;
+                        // A read may return fewer bytes than asked; only those are counted.
+                        i -= len;
                     }
                 }
                 else if (code>='E' && code<='T')
@@ -68,24 +68,23 @@ public class BinaryDeltaReverse
                     len = bcnt[(code-'E') >> 2];
                     if (delta.Read(data, 0, len) < len)
                         throw new Exception("Delta file corrupt.");
-                    // Cast to int, so offsets above int.MaxValue wrap negative.
-                    int offset = (int)FromBytes(data, 0, len);
+                    long offset = (long)FromBytes(data, 0, len);
                 
                     // Get length of data
                     len = bcnt[(code-'E') & 0x3];
                     if (delta.Read(data, 0, len) < len)
                         throw new Exception("Delta file corrupt.");
-                    i = (int)FromBytes(data, 0, len);
+                    i = (long)FromBytes(data, 0, len);
                     oldData.Seek(offset, SeekOrigin.Begin);
 
                     // Now do the combine and copy the required data to the new file
                     while (i > 0) 
                     {
-                        l = i > data.Length ? data.Length : i;
+                        l = i > data.Length ? data.Length : (int)i;
                         if ((len = oldData.Read(data, 0, l)) <= 0)
                             throw new Exception("Delta file corrupt.");
                         newData.Write(data, 0, len);
-                        i -= l;
+                        i -= len;
                     }
                 }
             }

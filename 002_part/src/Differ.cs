@@ -22,7 +22,7 @@ public partial class Differ
         UInt64 pendingLen;
         bool pending = false;
         Stream newData;
-        int reverseDiffLength;
+        long reverseDiffLength;
         /// <summary>
         /// 86 and 85 are loader states for the piecewise patcher: 86 means the magic is not read
         /// yet, 85 means the next instruction byte is due. Any other value is a paused instruction
@@ -163,9 +163,9 @@ public partial class Differ
                     break;
                 
                 rsum = adler32(buffer, dataAvailable);
-                // Hashes the whole buffer, so a short final block includes stale bytes left from
+                // Hashes only the bytes read, so a short final block leaves out the stale bytes of
                 // the previous block.
-                strongSum = md5.ComputeHash(buffer);
+                strongSum = md5.ComputeHash(buffer, 0, dataAvailable);
 
                 // Save the signature
                 signature.Write(BitConverter.GetBytes(rsum), 0, 4);
@@ -253,7 +253,7 @@ public partial class Differ
                 }
                 
                 // If we have nothing left to read, then exit the loop
-                if (readCount == 0) 
+                if (len == 0) 
                     break;
                 if (len < 20)
                     throw new Exception("Invalid signature");
@@ -586,7 +586,8 @@ public partial class Differ
         }
         private void PatchReverseAnyway()
         {
-            int len, i, l;
+            int len, l;
+            long i;
             byte[] buf = new byte[1000000];
             byte[] bcnt = new byte[] { 1, 2, 4, 8 };
 
@@ -609,15 +610,15 @@ public partial class Differ
                     len = bcnt[code - 'A'];
                     if (delta.Read(buf, 0, len) < len)
                         throw new Exception("Delta file corrupt.");
-                    i = (int)FromBytes(buf, 0, len);
+                    i = (long)FromBytes(buf, 0, len);
 
                     while (i > 0)
                     {
-                        l = i > buf.Length ? buf.Length : i;
+                        l = i > buf.Length ? buf.Length : (int)i;
                         if ((len = delta.Read(buf, 0, l)) <= 0)
                             throw new Exception("Delta file corrupt.");
                         newData.Write(buf, 0, len);
-                        i -= l;
+                        i -= len;
                     }
                 }
                 else if (code >= 'E' && code <= 'T')
@@ -626,23 +627,23 @@ public partial class Differ
                     len = bcnt[(code - 'E') >> 2];
                     if (delta.Read(buf, 0, len) < len)
                         throw new Exception("Delta file corrupt.");
-                    int offset = (int)FromBytes(buf, 0, len);
+                    long offset = (long)FromBytes(buf, 0, len);
 
                     // Get length of data
                     len = bcnt[(code - 'E') & 0x3];
                     if (delta.Read(buf, 0, len) < len)
                         throw new Exception("Delta file corrupt.");
-                    i = (int)FromBytes(buf, 0, len);
+                    i = (long)FromBytes(buf, 0, len);
                     oldData.Seek(offset, SeekOrigin.Begin);
 
                     // Now do the combine and copy the required data to the new file
                     while (i > 0)
                     {
-                        l = i > buf.Length ? buf.Length : i;
+                        l = i > buf.Length ? buf.Length : (int)i;
                         if ((len = oldData.Read(buf, 0, l)) <= 0)
                             throw new Exception("Delta file corrupt.");
                         newData.Write(buf, 0, len);
-                        i -= l;
+                        i -= len;
                     }
                 }
             }
@@ -695,11 +696,12 @@ public partial class Differ
                 }
                 else
                 {
-                    // A short read means the instruction is treated as exhausted, so the next code
-                    // byte is read on the next loop pass.
+                    // A short read may leave part of the instruction, which the next loop pass
+                    // resumes; the next code byte is read only once it is exhausted.
                     arrayOffset += read;
                     arrayCount -= read;
-                    this.reverseDiffLoader = 85;
+                    this.reverseDiffLength -= read;
+                    this.reverseDiffLoader = (this.reverseDiffLength == 0) ? 85 : this.reverseDiffEnded;
                 }
             }
             return total;
@@ -749,7 +751,7 @@ public partial class Differ
                         {
                             throw new Exception("Delta file corrupt.");
                         }
-                        reverseDiffLength = (int)FromBytes(buf, 0, len);
+                        reverseDiffLength = (long)FromBytes(buf, 0, len);
                     }
                     else if (reverseDiffEnded >= 69 && reverseDiffEnded <= 84)
                     {
@@ -758,14 +760,14 @@ public partial class Differ
                         {
                             throw new Exception("Delta file corrupt.");
                         }
-                        int offset = (int)FromBytes(buf, 0, len);
-                        this.oldData.Seek((long)offset, SeekOrigin.Begin);
+                        long offset = (long)FromBytes(buf, 0, len);
+                        this.oldData.Seek(offset, SeekOrigin.Begin);
                         len = bcnt[reverseDiffEnded - 69 & 3];
                         if (this.delta.Read(buf, 0, len) < len)
                         {
                             throw new Exception("Delta file corrupt.");
                         }
-                        reverseDiffLength = (int)FromBytes(buf, 0, len);
+                        reverseDiffLength = (long)FromBytes(buf, 0, len);
                     }
                 }
             }
@@ -787,7 +789,7 @@ public partial class Differ
             }
             else
             {
-                toRead = this.reverseDiffLength;
+                toRead = (int)this.reverseDiffLength;
             }
             Stream stream = null;
             if (reverseDiffEnded >= 65 && reverseDiffEnded <= 68)

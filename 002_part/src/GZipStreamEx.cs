@@ -61,11 +61,17 @@ public class GZipStreamEx : Stream
                             ms.Position = 0;
                             gs.Write(decompressed, 0, readCount);
                             // GZipStream may buffer input without producing output, so it keeps
-                            // feeding data until some compressed bytes appear in ms.
-                            while (ms.Position == 0)
+                            // feeding data until some compressed bytes appear in ms. When the
+                            // source ends first, closing gs flushes what it holds into ms.
+                            while (ms.Position == 0 && readCount > 0)
                             {
                                 readCount = underlying.Read(decompressed, 0, decompressed.Length);
                                 gs.Write(decompressed, 0, readCount);
+                            }
+                            if (readCount == 0)
+                            {
+                                done = true;
+                                gs.Close();
                             }
                             // ms is rewritten from 0 each round, so msLength marks how much of it
                             // holds current data.
@@ -79,6 +85,17 @@ public class GZipStreamEx : Stream
                 // size is static, so the count is shared by every instance.
                 size += readSoFar;
                 return readSoFar;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                {
+                    gs.Dispose();
+                    ms.Dispose();
+                    underlying.Dispose();
+                }
+                base.Dispose(disposing);
             }
 
             public override void Write(byte[] buffer, int offset, int count)

@@ -431,7 +431,7 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
                 break;
         }
 
-        if (doOnChanged) {
+        if (doOnChanged && onChanged != null) {
             onChanged(this, new SynchObjectInfo(path), changeType);
         }
     }
@@ -441,7 +441,7 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
         ObjectChangedHandler onChanged = changedEventHandlers;
 
         // handle directory deleted only, not file
-        if (type == WatcherChangeTypes.Deleted) {
+        if (type == WatcherChangeTypes.Deleted && onChanged != null) {
             SynchObjectInfo info = new SynchObjectInfo(path);
             info.isDir = true;
             onChanged(this, info, ObjectChangeType.Deleted);
@@ -452,6 +452,9 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
     {
         ObjectRenamedHandler onRenamed = renamedEventHandlers;
 
+        if (onRenamed == null) {
+            return;
+        }
         onRenamed(this,
                   new SynchObjectInfo(e.FullPath), 
                   new SynchObjectInfo(e.OldFullPath));
@@ -460,6 +463,9 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
     void OnDirRenamed(object sender, RenamedEventArgs e)
     {
         ObjectRenamedHandler onRenamed = renamedEventHandlers;
+        if (onRenamed == null) {
+            return;
+        }
         // A trailing separator makes TraverseTree list everything inside the renamed folder
         // instead of matching names that start with the folder name.
         string[] paths = TraverseTree(e.FullPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? e.FullPath : e.FullPath + Path.DirectorySeparatorChar, 

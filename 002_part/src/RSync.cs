@@ -44,9 +44,9 @@ public class RSync
             }
 
             weakSum = WeakSum(block, off);
-            // The hash covers the whole buffer, so a short last block also includes bytes left
+            // The hash covers only the bytes read, so a short last block leaves out the bytes left
             // over from the previous block.
-            strongSum = md5.ComputeHash(block);
+            strongSum = md5.ComputeHash(block, 0, off);
 
             signature.Write(BitConverter.GetBytes(weakSum), 0, 4);
             // Each record is 20 bytes, a 4-byte weak sum plus a 16-byte MD5, whatever strongSumLen

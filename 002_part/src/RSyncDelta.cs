@@ -65,7 +65,7 @@ public partial class RSyncDelta
             } while (toread < 20);
 
             // A clean end is only at a record boundary; a cut-off record throws below.
-            if (nread == 0) {
+            if (toread == 0) {
                 break;
             }
             if (toread < 20) {

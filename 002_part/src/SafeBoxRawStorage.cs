@@ -222,11 +222,11 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
             req.Timeout = int.MaxValue;
             req.Key = username + "/" + name;
 
-            using (objResp = amazon.GetObject(req))
-            {
-                memStream = objResp.ResponseStream;
-                data = memStream;
-            }
+            // The response is not disposed here: that would close the stream handed out, which
+            // the caller closes when done.
+            objResp = amazon.GetObject(req);
+            memStream = objResp.ResponseStream;
+            data = memStream;
         }
         catch (Exception)
         {
@@ -309,7 +309,8 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
 
         try
         {
-            amazon.List(prefix, out objNames, out sizes, out ETags, maxKeys);
+            // With a marker, the names up to it are left out below, so maxKeys is applied there.
+            amazon.List(prefix, out objNames, out sizes, out ETags, (marker == null) ? maxKeys : -1);
         }
         catch (Exception)
         {
@@ -329,6 +330,13 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
                 journalPrefixAfterThis = true;
                 continue;
             }
+
+            // Only names after the marker are listed, so a listing continues where an earlier one
+            // ended.
+            if (marker != null && String.CompareOrdinal(objNames[i], marker) <= 0)
+                continue;
+            if (maxKeys > 0 && objs.Count == maxKeys)
+                break;
 
             // With exactMatch false every remaining name is kept regardless of prefix, as the full
             // listing in the monitor uses.
@@ -560,7 +568,7 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
                 {
                     // Incremental pass: only journal markers after currentJournalMarker are
                     // listed.
-                    objs = ListObjectsEx(JOURNAL_PREFIX, currentJournalMarker, true);
+                    objs = ListObjectsEx(JOURNAL_PREFIX, (currentJournalMarker == null) ? null : JOURNAL_PREFIX + currentJournalMarker, true);
 
                     if (objs.Length == 0)
                         continue;

@@ -138,6 +138,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         }
         catch (Exception)
         {
+            // Without the key nothing can be encrypted or read, so the caller must know.
+            throw;
         }
         if (m_encryptionkey != null)
         {
@@ -163,6 +165,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         }
         remove
         {
+            if (m_ObjectChanged == null)
+                return;
             lock (m_ObjectChanged)
                 m_ObjectChanged -= value;
         }
@@ -184,6 +188,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         }
         remove
         {
+            if (m_ObjectRenamed == null)
+                return;
             lock (m_ObjectRenamed)
                 m_ObjectRenamed -= value;
         }
@@ -237,7 +243,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         foreach (SynchObjectInfo info in latestObjects.Values)
         {
             ObjectChangedHandler handler = m_ObjectChanged;
-            handler(source, info, ObjectChangeType.Modified);
+            if (handler != null)
+                handler(source, info, ObjectChangeType.Modified);
         }
     }
 
@@ -266,7 +273,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         objectInfo.infoTypeMask = SynchObjectInfo.InfoType.Md5;
 
         ObjectChangedHandler handler = m_ObjectChanged;
-        handler(source, objectInfo, changeType);
+        if (handler != null)
+            handler(source, objectInfo, changeType);
     }
 
     /// <summary>
@@ -298,7 +306,8 @@ public class SafeBoxStorage : SafeBoxRawStorage
         oldObjectInfo.infoTypeMask = SynchObjectInfo.InfoType.Md5;
 
         ObjectRenamedHandler handler = m_ObjectRenamed;
-        handler(source, newObjectInfo, oldObjectInfo);
+        if (handler != null)
+            handler(source, newObjectInfo, oldObjectInfo);
     }
 
     /// <summary>
@@ -393,7 +402,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
 		// List all objects with this prefix. If there are several versions
 		// there may be many. We are only going to keep track of the original files.
-		SynchObjectInfo[] objects = base.ListObjects(prefix, null, exactMatch, maxKeys);
+		SynchObjectInfo[] objects = base.ListObjects(prefix, (maker == null) ? null : FILE_PREFIX + maker, exactMatch, maxKeys);
 
 		// Iterate the list and only keep files
 		List<VersionedObject> objectList = new List<VersionedObject>(objects.Length/2);
@@ -969,7 +978,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 ParseComponentName(info.name, out objectName, out objectType, out objectFlags, out objectTimestamp, out objectMD5, out objectId, out objectRefId, out size, out attributes);
 
                 if ((objectFlags & (byte)ObjectFlags.Deleted) != 0)
-                    return;
+                    continue;
 
                 objectFlags = (byte)(objectFlags | (byte)ObjectFlags.Deleted);
                 string newObjectName = BuildComponentName(objectName, objectType, objectFlags, objectTimestamp, objectMD5, objectId, objectRefId, size,attributes);
@@ -995,7 +1004,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 ParseComponentName(info.name, out objectName, out objectType, out objectFlags, out objectTimestamp, out objectMD5, out objectId, out objectRefId, out size, out attributes);
 
                 if ((objectFlags & (byte)ObjectFlags.Deleted) != 0)
-                    break;
+                    continue;
 
                 objectFlags = (byte)(objectFlags | (byte)ObjectFlags.Deleted);
                 string newObjectName = BuildComponentName(objectName, objectType, objectFlags, objectTimestamp, objectMD5, objectId, objectRefId,size, attributes);

@@ -146,7 +146,9 @@ namespace SafeBox
             }
             catch (Exception e)
             {
+                // A storage whose account key could not be loaded is not kept.
                 Utils.DbgOut("Login failed", e);
+                Stop();
                 return SAFEBOX_ERROR.SB_ERROR_UNKNOWN;
             }
         }
