@@ -50,6 +50,14 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
         // first could wait forever.
         stopEvent.Set();
         syncThread.Join();
+
+        // The watchers stop reporting with the storage.
+        foreach (FileSystemWatcher watcher in fsWatchers.Values) {
+            watcher.Dispose();
+        }
+        foreach (FileSystemWatcher watcher in dirWatchers.Values) {
+            watcher.Dispose();
+        }
     }
 
 	#endregion
@@ -304,9 +312,11 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
         // Throws KeyNotFoundException when the prefix was never added; lookup uses the same
         // lowercasing as the add.
         fsWatchers[prefix.ToLower()].EnableRaisingEvents = false;
+        fsWatchers[prefix.ToLower()].Dispose();
         fsWatchers.Remove(prefix.ToLower());
 
         dirWatchers[prefix.ToLower()].EnableRaisingEvents = false;
+        dirWatchers[prefix.ToLower()].Dispose();
         dirWatchers.Remove(prefix.ToLower());
     }
 
@@ -487,10 +497,11 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
 
     protected string GetMD5HashFromFile(string fileName)
     {
-        var file = new System.IO.FileStream(fileName, FileMode.Open, FileAccess.Read);
-        MD5 md5 = new MD5CryptoServiceProvider();
-        byte[] retVal = md5.ComputeHash(file);
-        file.Close();
+        byte[] retVal;
+        using (var file = new System.IO.FileStream(fileName, FileMode.Open, FileAccess.Read))
+        using (MD5 md5 = new MD5CryptoServiceProvider()) {
+            retVal = md5.ComputeHash(file);
+        }
 
         var sb = new System.Text.StringBuilder();
         for (int i = 0; i < retVal.Length; i++) {

@@ -128,6 +128,7 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
     {
         // Must run before the request is built, because the Content-Length header reads
         // data.Length, and a seekable copy is needed for that.
+        Stream callerData = data;
         EnsureSeekableStream(ref data);
 
         if (cancelContext != null && cancelContext.IsCancelling)
@@ -161,6 +162,10 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
             re.AddHeaders(req);
 
             amazon.PutObject(re);
+
+            // A seekable copy made here is not the caller's to close.
+            if (data != callerData)
+                data.Close();
         }
 
         if (markInJournal)

@@ -112,6 +112,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 base.GetObject(FILE_NAME_NEW, out flieReadStream);
                 byte[] buf = new byte[256];
                 int len = flieReadStream.Read(buf, 0, 256);
+                flieReadStream.Close();
                 byte[] passwordEncryptedKey = new byte[len];
                 Buffer.BlockCopy(buf, 0, passwordEncryptedKey, 0, len);
                 m_encryptionkey = SafeBoxStorage.CryptUtils.Decrypt(passwordEncryptedKey, keyBytes);
@@ -2083,7 +2084,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         string obfuscatedInitialVector = SafeBoxStorage.obfuscationIV;
         byte[] saltBytes = ASCIIEncoding.ASCII.GetBytes(obfuscatedSalt);
         byte[] ivBytes = ASCIIEncoding.ASCII.GetBytes(obfuscatedInitialVector);
-        PasswordDeriveBytes pdb = new PasswordDeriveBytes(this.passwordIsHashed ? this.password : ComputeMD5(this.password), saltBytes);
+        PasswordDeriveBytes pdb = new PasswordDeriveBytes(this.passwordIsHashed ? password : ComputeMD5(password), saltBytes);
         byte[] keyBytes128 = pdb.GetBytes(cipher.KeySize / 8);
 
         MemoryStream encStream = new MemoryStream();
