@@ -75,10 +75,7 @@ public class DifferTests
                 MemoryStream patched = new MemoryStream();
                 new PatchStream(old, new MemoryStream(delta.ToArray())).CopyTo(patched);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, patched.ToArray());
-            }
-            using (FileStream old = File.OpenRead(oldPath))
-            {
-                MemoryStream patched = new MemoryStream();
+                patched = new MemoryStream();
                 new Differ().Patch(old, new MemoryStream(delta.ToArray()), patched);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, patched.ToArray());
                 patched = new MemoryStream();
