@@ -99,13 +99,13 @@ class ClassFactoryBase : IClassFactory
     {
         if (fLock == true)
         {
-            ComNativeMethods.an();
+            ComNativeMethods.IncrementLockCount();
         }
         else
         {
-            ComNativeMethods.ao();
+            ComNativeMethods.DecrementLockCount();
         }
-        ComNativeMethods.fk();
+        ComNativeMethods.QuitIfUnused();
     }
 
 }

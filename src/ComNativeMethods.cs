@@ -24,27 +24,27 @@ internal sealed class ComNativeMethods
     /// </summary>
     public static uint MainThreadId;
 
-    // fh/fj count objects created and finalized, an/ao count LockServer(true/false).
-    public static void fh()
+    // The object count follows objects created and finalized, the lock count LockServer(true/false).
+    public static void IncrementObjectCount()
     {
         Interlocked.Increment(ref ComRefCount);
     }
-    public static void fj()
+    public static void DecrementObjectCount()
     {
         Interlocked.Decrement(ref ComRefCount);
     }
-    public static void an()
+    public static void IncrementLockCount()
     {
         Interlocked.Increment(ref ComLockCount);
     }
-    public static void ao()
+    public static void DecrementLockCount()
     {
         Interlocked.Decrement(ref ComLockCount);
     }
     /// <summary>
     /// Ends the message loop (WM_QUIT) once no object and no lock is left.
     /// </summary>
-    public static void fk()
+    public static void QuitIfUnused()
     {
         if (ComRefCount <= 0 && ComLockCount <= 0)
         {
@@ -56,7 +56,7 @@ internal sealed class ComNativeMethods
     /// call must be paired with CoUninitialize.
     /// </summary>
     [DllImport("ole32.dll")]
-    public static extern int CoInitializeEx(IntPtr ptr, uint valor);
+    public static extern int CoInitializeEx(IntPtr pvReserved, uint dwCoInit);
     [DllImport("ole32.dll")]
     public static extern void CoUninitialize();
     /// <summary>

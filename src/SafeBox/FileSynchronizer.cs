@@ -331,7 +331,7 @@ namespace SafeBox
             try
             {
                 Stop();
-                ComNativeMethods.fk();
+                ComNativeMethods.QuitIfUnused();
                 return SAFEBOX_ERROR.SB_ERROR_SUCCESS;
             }
             catch (Exception e)

@@ -16,14 +16,14 @@ namespace SafeBox
 		public	ReferenceCountedObjectBase()
 		{
 			Console.WriteLine("Created a reference counted object.");
-			ComNativeMethods.fh();
+			ComNativeMethods.IncrementObjectCount();
 		}
 
 		~ReferenceCountedObjectBase()
 		{
 			Console.WriteLine("ITS GONE.....");
-			ComNativeMethods.fj();
-			ComNativeMethods.fk();
+			ComNativeMethods.DecrementObjectCount();
+			ComNativeMethods.QuitIfUnused();
 		}
 	}
 }
