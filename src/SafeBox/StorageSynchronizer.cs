@@ -1024,12 +1024,12 @@ namespace SafeBox
             LinkedListNode<SyncWorkItem> node = state.queueNode;
             SyncWorkItem operation = node.Value;
 
-            WorkItemCallback testCB = (WorkItemCallback)result.AsyncDelegate;
+            WorkItemCallback callback = (WorkItemCallback)result.AsyncDelegate;
             Utils.DbgOut("completing operation.", null, false);
 
             try
             {
-                testCB.EndInvoke(result);
+                callback.EndInvoke(result);
             }
             catch (NotEnoughSpaceException nse)
             {
@@ -1078,8 +1078,6 @@ namespace SafeBox
             activeEvent.Set();
         }
 
-
-        #region rework
 
         private void processingThread()
         {
@@ -1299,16 +1297,16 @@ namespace SafeBox
         /*
          * This finds objects that are in the destination at a sync time older than SyncTime then puts the objects into the queue.
          */
-        private void repopulateTracker(int p, DateTime dateTime)
+        private void repopulateTracker(int index, DateTime dateTime)
         {
-            releaseItems(-1, p, dateTime);
+            releaseItems(-1, index, dateTime);
         }
 
         /// <summary>
         /// Lists every object under the prefix and queues each one as an added rescan item. Returns
         /// how many were queued.
         /// </summary>
-        private int repopulateSync(int syncId, string prefix)
+        private int repopulateSync(int index, string prefix)
         {
             int numItems = 0;
 
@@ -1319,12 +1317,12 @@ namespace SafeBox
 
             Utils.DbgOut("repopulateSync before listObjects.  prefix: " + prefix, null, false);
 
-            objects = syncLocations[syncId].storage.ListObjects(prefix, null, false, -1);
+            objects = syncLocations[index].storage.ListObjects(prefix, null, false, -1);
 
             foreach (SynchObjectInfo objectInfo in objects)
             {
                 numItems++;
-                ObjectChanged(syncLocations[syncId].storage, objectInfo, ObjectChangeType.Created, true);
+                ObjectChanged(syncLocations[index].storage, objectInfo, ObjectChangeType.Created, true);
             }
 
             return numItems;
@@ -1336,58 +1334,56 @@ namespace SafeBox
         /// against, then queues every object under every prefix on this side. The prefix keys are
         /// copied under the lock, so that listing runs without holding it.
         /// </summary>
-        private void repopulateSync(int syncId)
+        private void repopulateSync(int index)
         {
-            Utils.DbgOut("Starting repopulateSync for " + syncId, null, false);
-            int num = 0;
+            Utils.DbgOut("Starting repopulateSync for " + index, null, false);
+            int numItems = 0;
 
-            if (populationEvents[syncId].WaitOne(0, false))
+            if (populationEvents[index].WaitOne(0, false))
             {
                 // WaitOne took the pending sweep, so it is set again for the sweep to still run.
-                populationEvents[syncId].Set();
+                populationEvents[index].Set();
                 Utils.DbgOut("long running operation running must exit quickly.", null, false);
                 return;
             }
 
-            if (populationCount[syncId] > 0)
+            if (populationCount[index] > 0)
             {
                 Utils.DbgOut("long running operation running must exit quickly.", null, false);
                 return;
             }
 
-            populationCount[syncId] = 0;
+            populationCount[index] = 0;
 
-            getBadItems[syncId] = false;
+            getBadItems[index] = false;
 
-            repopulate_time[syncId] = DateTime.UtcNow;
+            repopulate_time[index] = DateTime.UtcNow;
 
-            Utils.DbgOut("In repopulateSync source_id: " + syncId.ToString() + "  repopulate time: " + repopulate_time[syncId].ToString(), null, false);
+            Utils.DbgOut("In repopulateSync source_id: " + index.ToString() + "  repopulate time: " + repopulate_time[index].ToString(), null, false);
 
             string[] keys;
 
             lock (this)
             {
-                keys = new string[syncLocations[syncId].prefixMap.Keys.Count];
-                syncLocations[syncId].prefixMap.Keys.CopyTo(keys, 0);
+                keys = new string[syncLocations[index].prefixMap.Keys.Count];
+                syncLocations[index].prefixMap.Keys.CopyTo(keys, 0);
             }
 
             foreach (string key in keys)
             {
-                num += repopulateSync(syncId, key);
+                numItems += repopulateSync(index, key);
             }
 
             // Nothing was queued, so populationCount never goes down to zero. The sweep event is
             // set here instead, so that entries for the now empty side are still swept.
-            if (num == 0)
+            if (numItems == 0)
             {
-                Utils.DbgOut("Sync target " + syncId.ToString() + " is empty.  Forcing getallobjects scan. ", null, false);
-                populationEvents[syncId].Set();
+                Utils.DbgOut("Sync target " + index.ToString() + " is empty.  Forcing getallobjects scan. ", null, false);
+                populationEvents[index].Set();
             }
 
-            Utils.DbgOut("Exiting repopulateSync for " + syncId, null, false);
+            Utils.DbgOut("Exiting repopulateSync for " + index, null, false);
         }
-
-        #endregion
 
         #region event_handlers
 
