@@ -186,7 +186,7 @@ namespace SafeBox
                     // child, so the update loop below always finds one.
                     if (!childAdded)
                     {
-                        XmlNode users2 = settingsDoc.SelectSingleNode("settings/users");
+                        XmlNode usersNode = settingsDoc.SelectSingleNode("settings/users");
 
                         XmlNode user1 = settingsDoc.CreateNode(XmlNodeType.Element, "user", null);
 
@@ -202,7 +202,7 @@ namespace SafeBox
                         autosync.Value = client.autosync.ToString();
                         user1.Attributes.Append(autosync);
 
-                        users2.AppendChild(user1);
+                        usersNode.AppendChild(user1);
 
                         XmlNode folders = settingsDoc.CreateNode(XmlNodeType.Element, "folders", null);
                         user1.AppendChild(folders);
@@ -320,18 +320,18 @@ namespace SafeBox
             // only decrypt where that container holds the same key.
             CspParameters cp = new CspParameters();
             cp.KeyContainerName = KEY_CONTAINER_NAME;
-            RSACryptoServiceProvider aesRSA = new RSACryptoServiceProvider(cp);
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(cp);
 
-            aesRSA.ToXmlString(true);
+            rsa.ToXmlString(true);
             // The output is the RSA-OAEP block of the UTF-16 password followed by the 16-byte MD5
             // of that block, which tells nothing of the password; GetPasswordFromBase64Credentials
             // splits it on that layout.
-            byte[] Password = aesRSA.Encrypt(pass, true);
-            byte[] part2 = scheme.ComputeHash(Password);
+            byte[] encryptedPassword = rsa.Encrypt(pass, true);
+            byte[] part2 = scheme.ComputeHash(encryptedPassword);
 
-            byte[] returnValue = new byte[Password.Length + part2.Length];
-            Buffer.BlockCopy(Password, 0, returnValue, 0, Password.Length);
-            Buffer.BlockCopy(part2, 0, returnValue, Password.Length, part2.Length);
+            byte[] returnValue = new byte[encryptedPassword.Length + part2.Length];
+            Buffer.BlockCopy(encryptedPassword, 0, returnValue, 0, encryptedPassword.Length);
+            Buffer.BlockCopy(part2, 0, returnValue, encryptedPassword.Length, part2.Length);
 
             return Convert.ToBase64String(returnValue);
         }
@@ -354,29 +354,29 @@ namespace SafeBox
             CspParameters cp = new CspParameters();
             cp.KeyContainerName = KEY_CONTAINER_NAME;
 
-            RSACryptoServiceProvider aesRSA = new RSACryptoServiceProvider(cp);
-            byte[] password = aesRSA.Decrypt(part1, true);
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(cp);
+            byte[] password = rsa.Decrypt(part1, true);
 
             MD5 scheme = new MD5CryptoServiceProvider();
-            byte[] part22 = scheme.ComputeHash(part1);
+            byte[] digest = scheme.ComputeHash(part1);
             // Credentials saved before hold the MD5 of the password instead of that of the block.
-            if (!System.Linq.Enumerable.SequenceEqual(part22, part2))
+            if (!System.Linq.Enumerable.SequenceEqual(digest, part2))
             {
-                part22 = scheme.ComputeHash(password);
+                digest = scheme.ComputeHash(password);
             }
 
             // The MD5 of the RSA block, or of the decrypted bytes, must match the stored digest,
             // otherwise null is returned rather than a garbled password.
-            bool condition = true;
-            for (int i = 0; i < part22.Length; ++i)
+            bool digestMatches = true;
+            for (int i = 0; i < digest.Length; ++i)
             {
-                if (part22[i] != part2[i])
+                if (digest[i] != part2[i])
                 {
-                    condition = false;
+                    digestMatches = false;
                     break;
                 }
             }
-            if (!condition) return null;
+            if (!digestMatches) return null;
             return Encoding.Unicode.GetString(password);
         }
 
@@ -508,7 +508,7 @@ namespace SafeBox
         public static string GetMD5HashFromStream(Stream s)
         {
             MD5 scheme = new MD5CryptoServiceProvider();
-            byte[] hashAux = (scheme).ComputeHash(s);
+            byte[] hashAux = scheme.ComputeHash(s);
 
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < hashAux.Length; i++)
