@@ -108,11 +108,11 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
             try
             {
-                Stream flieReadStream = null;
-                base.GetObject(FILE_NAME_NEW, out flieReadStream);
+                Stream fileReadStream = null;
+                base.GetObject(FILE_NAME_NEW, out fileReadStream);
                 byte[] buf = new byte[256];
-                int len = flieReadStream.Read(buf, 0, 256);
-                flieReadStream.Close();
+                int len = fileReadStream.Read(buf, 0, 256);
+                fileReadStream.Close();
                 byte[] passwordEncryptedKey = new byte[len];
                 Buffer.BlockCopy(buf, 0, passwordEncryptedKey, 0, len);
                 m_encryptionkey = SafeBoxStorage.CryptUtils.Decrypt(passwordEncryptedKey, keyBytes);
@@ -396,14 +396,14 @@ public class SafeBoxStorage : SafeBoxRawStorage
         return objectList;
     }
 
-    public SynchObjectInfo[] ListObjectsEx(string prefix, string maker = null, bool exactMatch = false, bool alsoListDeleted = false, int maxKeys = -1)
+    public SynchObjectInfo[] ListObjectsEx(string prefix, string marker = null, bool exactMatch = false, bool alsoListDeleted = false, int maxKeys = -1)
     {
 		// Add name filtering - internal objects should get the storage prefix
 		prefix = FILE_PREFIX + prefix;
 
 		// List all objects with this prefix. If there are several versions
 		// there may be many. We are only going to keep track of the original files.
-		SynchObjectInfo[] objects = base.ListObjects(prefix, (maker == null) ? null : FILE_PREFIX + maker, exactMatch, maxKeys);
+		SynchObjectInfo[] objects = base.ListObjects(prefix, (marker == null) ? null : FILE_PREFIX + marker, exactMatch, maxKeys);
 
 		// Iterate the list and only keep files
 		List<VersionedObject> objectList = new List<VersionedObject>(objects.Length/2);
@@ -506,7 +506,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 {
                     if (cvo.type == ComponentType.ObjectData)
                     {
-                        if (ByteArrayCompare(cvo.id, vo.refiid))
+                        if (ByteArrayCompare(cvo.id, vo.refId))
                         {
                             vo.size += cvo.size;
                         }
@@ -694,23 +694,23 @@ public class SafeBoxStorage : SafeBoxRawStorage
             }
 
             // Find file version
-            VersionedObject file2 = null;
+            VersionedObject version = null;
             foreach (VersionedObject current in files)
             {
                 if (ByteArrayCompare(current.id, HexToByteArray(strId)))
                 {
-                    file2 = current;
+                    version = current;
                 }
             }
 
-            attributes = file2.attributes;
+            attributes = version.attributes;
 
             // Download raw data
-            if (file2.type == ComponentType.ObjectData)
+            if (version.type == ComponentType.ObjectData)
             {
                 Stream rawData = null;
                 NameValueCollection metadata = null;
-                base.GetObject(objectList[file2.index], out rawData, out metadata);
+                base.GetObject(objectList[version.index], out rawData, out metadata);
 
                 // Decompress if required
                 data = UnzipStream(rawData, true);
@@ -720,14 +720,14 @@ public class SafeBoxStorage : SafeBoxRawStorage
             {
                 Stream signature = null;
                 NameValueCollection signatureMeta = null;
-                base.GetObject(objectList[file2.index], out signature, out signatureMeta);
+                base.GetObject(objectList[version.index], out signature, out signatureMeta);
                 Stream signatureStream = UnzipStream(signature, true);
 
                 VersionedObject parentFile = null;
                 for (int i = 0; i < files.Count; i++)
                 {
                     if (files[i].type == ComponentType.ObjectData &&
-                        ByteArrayCompare(files[i].id, file2.refiid))
+                        ByteArrayCompare(files[i].id, version.refId))
                     {
                         parentFile = files[i];
                     }
@@ -847,12 +847,12 @@ public class SafeBoxStorage : SafeBoxRawStorage
             DateTime timestamp;
             byte[] md5;
             byte[] id;
-            byte[] refiid;
+            byte[] refId;
             long size;
             string name;
             FileAttributes attributes;
 
-            ParseComponentName(objectList[i], out name, out type, out flags, out timestamp, out md5, out id, out refiid, out size,out attributes);
+            ParseComponentName(objectList[i], out name, out type, out flags, out timestamp, out md5, out id, out refId, out size,out attributes);
 
             if (type == ComponentType.ObjectSignature)
             {
@@ -863,7 +863,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 timestamp,
                 md5,
                 id,
-                refiid,
+                refId,
                 i,
                 size);
 
@@ -879,7 +879,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 timestamp,
                 md5,
                 id,
-                refiid,
+                refId,
                 i,
                 size);
 
@@ -904,7 +904,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         for (int i = 0; i < objectListFiles.Count; i++)
         {
             if (objectListFiles[i].type == ComponentType.ObjectData &&
-                ByteArrayCompare(objectListFiles[i].id, file.refiid))
+                ByteArrayCompare(objectListFiles[i].id, file.refId))
             {
                 difference = objectListFiles[i];
             }
@@ -934,9 +934,9 @@ public class SafeBoxStorage : SafeBoxRawStorage
         {
             if (!obj.name.StartsWith(oldName + ".versions"))
             {
-                string oldnamen = obj.name;
-                string newname = oldnamen.Substring(oldName.Length).Insert(0, name);
-                base.RenameObject(oldnamen, newname);
+                string oldObjectName = obj.name;
+                string newObjectName = oldObjectName.Substring(oldName.Length).Insert(0, name);
+                base.RenameObject(oldObjectName, newObjectName);
             }
         }
 
@@ -1080,44 +1080,44 @@ public class SafeBoxStorage : SafeBoxRawStorage
             DateTime timestamp;
             byte[] md5;
             byte[] id;
-            byte[] refiid;
+            byte[] refId;
             long size;
-            string name2;
-            FileAttributes attributes2;
+            string versionName;
+            FileAttributes versionAttributes;
 
-            ParseComponentName(objects[i], out name2, out type, out flags, out timestamp, out md5, out id, out refiid, out size, out attributes2);
+            ParseComponentName(objects[i], out versionName, out type, out flags, out timestamp, out md5, out id, out refId, out size, out versionAttributes);
 
             // Make a files struct with all this info
             if (type == ComponentType.ObjectSignature)
             {
                 VersionedObject version = new VersionedObject(
-                name2,
+                versionName,
                 type,
                 flags,
                 timestamp,
                 md5,
                 id,
-                refiid,
+                refId,
                 i,
                 size);
 
-                version.attributes = attributes2;
+                version.attributes = versionAttributes;
                 signatureVersions.Add(version);
             }
             else
             {
                 VersionedObject version = new VersionedObject(
-                name2,
+                versionName,
                 type,
                 flags,
                 timestamp,
                 md5,
                 id,
-                refiid,
+                refId,
                 i,
                 size);
 
-                version.attributes = attributes2;
+                version.attributes = versionAttributes;
                 objectVersions.Add(version);
             }
         }
@@ -1131,12 +1131,12 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
         foreach (VersionedObject file in objectVersions)
         {
-            newObjectList.Add(BuildComponentName(file.name, file.type, file.flags, file.timestamp, file.md5, file.id, file.refiid, file.size, file.attributes));
+            newObjectList.Add(BuildComponentName(file.name, file.type, file.flags, file.timestamp, file.md5, file.id, file.refId, file.size, file.attributes));
         }
 
         foreach (VersionedObject signature in signatureVersions)
         {
-            newObjectList.Add(BuildComponentName(signature.name, signature.type, signature.flags, signature.timestamp, signature.md5, signature.id, signature.refiid, signature.size, signature.attributes));
+            newObjectList.Add(BuildComponentName(signature.name, signature.type, signature.flags, signature.timestamp, signature.md5, signature.id, signature.refId, signature.size, signature.attributes));
         }
 
         string[] updatedList = newObjectList.ToArray();
@@ -1229,7 +1229,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         int referenceSignature = -1;
         for (i = 0; i < objectListNormal.Count; i++)
         {
-            if (ByteArrayCompare(objectListNormal[i].type == ComponentType.ObjectSignature ? objectListNormal[i].refiid : null, referenceId))
+            if (ByteArrayCompare(objectListNormal[i].type == ComponentType.ObjectSignature ? objectListNormal[i].refId : null, referenceId))
             {
                 referenceSignature = i;
             }
@@ -1521,12 +1521,12 @@ public class SafeBoxStorage : SafeBoxRawStorage
         MD5 md5 = new MD5CryptoServiceProvider();
 
         byte[] result = md5.ComputeHash(encoding.GetBytes(str));
-        string str2 = string.Empty;
+        string hex = string.Empty;
         for (int i = 0; i < 16; i++)
         {
-            str2 += string.Format("{0:x2}", result[i]);
+            hex += string.Format("{0:x2}", result[i]);
         }
-        return str2;
+        return hex;
     }
 
     #region Object Name/id Manipulation
@@ -1586,7 +1586,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
     /// <summary>
     /// Parses a safebox file object name and returns its metadata - opposite to BuildComponentName.
     /// </summary>
-    public static void ParseComponentName(string componentName, out string objectName, out ComponentType componentType, out byte flags, out DateTime timestamp, out byte[] md5, out byte[] id, out byte[] refiid, out long size,out FileAttributes attributes)
+    public static void ParseComponentName(string componentName, out string objectName, out ComponentType componentType, out byte flags, out DateTime timestamp, out byte[] md5, out byte[] id, out byte[] refId, out long size,out FileAttributes attributes)
     {
         // The name is the last piece up to and not including a '{' character. Parse the tail
         // and extract all details, and remove from filename before parsing again.
@@ -1597,7 +1597,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
             flags = 0;
             md5 = null;
             id = null;
-            refiid = null;
+            refId = null;
             size = -1;
             attributes = FileAttributes.Normal;
 
@@ -1634,7 +1634,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                         break;
                     case "r":
                     case "origid":
-                        refiid = HexToByteArray(match.Groups[2].Value);
+                        refId = HexToByteArray(match.Groups[2].Value);
                         break;
                     case "l":
                     case "size":
@@ -1754,19 +1754,19 @@ public class SafeBoxStorage : SafeBoxRawStorage
     /// <summary>
     /// Compares two byte arrays. Returns true if they're identical, false if not.
     /// </summary>
-    public bool ByteArrayCompare(byte[] boys, byte[] girls)
+    public bool ByteArrayCompare(byte[] first, byte[] second)
     {
-        if (boys == null || girls == null)
+        if (first == null || second == null)
             return false;
         // A byte array compare method
         bool equal = true;
-        if (boys.Length != girls.Length)
+        if (first.Length != second.Length)
             equal = false;
         else
         {
-            for (int i = 0; i < boys.Length; i++)
+            for (int i = 0; i < first.Length; i++)
             {
-                if (boys[i] != girls[i])
+                if (first[i] != second[i])
                 {
                     equal = false;
                     break;
@@ -1875,17 +1875,17 @@ public class SafeBoxStorage : SafeBoxRawStorage
         // Step 2, identify the signature matching that file and remove it
         for (i = 0; i < objectListSignatures.Count; i++)
         {
-            if (ByteArrayCompare(objectListSignatures[i].refiid, objectListNormal[olderFile].id))
+            if (ByteArrayCompare(objectListSignatures[i].refId, objectListNormal[olderFile].id))
             {
-                string namedel3 = objectList[objectListSignatures[i].index];
-                base.DeleteObject(namedel3);
+                string signatureName = objectList[objectListSignatures[i].index];
+                base.DeleteObject(signatureName);
                 objectListSignatures.RemoveAt(i);
                 break;
             }
         }
 
-        string namedel = objectList[objectListNormal[olderFile].index];
-        base.DeleteObject(namedel);
+        string oldestName = objectList[objectListNormal[olderFile].index];
+        base.DeleteObject(oldestName);
         objectListNormal.RemoveAt(olderFile);
 
         i = 0;
@@ -1913,12 +1913,12 @@ public class SafeBoxStorage : SafeBoxRawStorage
         public DateTime timestamp;
         public byte[] md5;
         public byte[] id;
-        public byte[] refiid;
+        public byte[] refId;
         public int index;
         public long size;
         public FileAttributes attributes;
 
-        public VersionedObject(string name, ComponentType type, byte flags, DateTime timestamp, byte[] md5, byte[] id, byte[] refiid)
+        public VersionedObject(string name, ComponentType type, byte flags, DateTime timestamp, byte[] md5, byte[] id, byte[] refId)
         {
             this.name = name;
             this.type = type;
@@ -1926,11 +1926,11 @@ public class SafeBoxStorage : SafeBoxRawStorage
             this.timestamp = timestamp;
             this.md5 = md5;
             this.id = id;
-            this.refiid = refiid;
+            this.refId = refId;
         }
 
-        public VersionedObject(string name, ComponentType type, byte flags, DateTime timestamp, byte[] md5, byte[] id, byte[] refiid, int index, long size)
-            : this(name, type, flags, timestamp, md5, id, refiid)
+        public VersionedObject(string name, ComponentType type, byte flags, DateTime timestamp, byte[] md5, byte[] id, byte[] refId, int index, long size)
+            : this(name, type, flags, timestamp, md5, id, refId)
         {
             this.index = index;
             this.size = size;
