@@ -710,7 +710,7 @@ public partial class Differ
         private void Patch_GetMagic()
         {
             byte[] header = new byte[4];
-            if (this.delta.Read(header, 0, 4) < 4)
+            if (this.delta.Read(header, 0, header.Length) < header.Length)
             {
                 throw new Exception("Delta file corrupt.");
             }

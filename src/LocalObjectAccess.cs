@@ -96,8 +96,6 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
 			Directory.CreateDirectory( name.Substring(0,lastIndex) );
         }
 
-		// Copy buffer size; the read below must ask for the same count, or it could write past the
-		// array.
 		byte[] buffer = new byte[32678];
 		int len;
 
@@ -110,7 +108,7 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
 		tempFile = Path.GetTempFileName();
 		fs = new FileStream(tempFile, FileMode.Create);
         try {
-            while ((len = data.Read(buffer, 0, 32678)) > 0)
+            while ((len = data.Read(buffer, 0, buffer.Length)) > 0)
                 fs.Write(buffer, 0, len);
             fs.Close();
 

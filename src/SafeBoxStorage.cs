@@ -33,7 +33,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
     # region Private Members
     private readonly byte FILE_OBJECT_FLAGS_STANDARD = 6;
-    // Every file object's name starts with this prefix; callers cut it off with Substring(5).
+    // Every file object's name starts with this prefix.
     public const string FILE_PREFIX = "%(fs)";
     // The account key objects: FILE_NAME is written by CreateEncryptionFile, FILE_NAME_NEW is read first.
     public const string FILE_NAME = "%(key)";
@@ -111,7 +111,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 Stream fileReadStream = null;
                 base.GetObject(FILE_NAME_NEW, out fileReadStream);
                 byte[] buf = new byte[256];
-                int len = fileReadStream.Read(buf, 0, 256);
+                int len = fileReadStream.Read(buf, 0, buf.Length);
                 fileReadStream.Close();
                 byte[] passwordEncryptedKey = new byte[len];
                 Buffer.BlockCopy(buf, 0, passwordEncryptedKey, 0, len);
@@ -131,7 +131,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 //Decrypt actual filekey
                 m_encryptionkey = new byte[16];
 
-                aesDecrypt.Read(m_encryptionkey, 0, 16);
+                aesDecrypt.Read(m_encryptionkey, 0, m_encryptionkey.Length);
                 aesDecrypt.Close();
 
                 fileReadStream.Close();
@@ -225,7 +225,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                     continue;
 
                 SynchObjectInfo filtered = new SynchObjectInfo(info);
-                filtered.name = objectName.Substring(5);
+                filtered.name = objectName.Substring(FILE_PREFIX.Length);
                 filtered.md5 = ByteArrayToHex(objectMD5);
                 filtered.infoTypeMask = SynchObjectInfo.InfoType.Md5;
                 // Compared below to keep the newest version of each file.
@@ -351,7 +351,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
             if (objects[i] is SafeBoxRawStorageObject)
             {
                 attributes = new VersionedObject(
-                objectName.Substring(5),
+                objectName.Substring(FILE_PREFIX.Length),
                 objectType,
                 objectFlags,
                 objectTimestamp,
@@ -364,7 +364,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
             else
             {
                 attributes = new VersionedObject(
-                objectName.Substring(5),
+                objectName.Substring(FILE_PREFIX.Length),
                 objectType,
                 objectFlags,
                 objectTimestamp,
@@ -523,7 +523,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         List<SynchObjectInfo> returnList = new List<SynchObjectInfo>(objectList.Count);
         foreach (VersionedObject vo in objectList)
         {
-            SynchObjectInfo info = new SynchObjectInfo(vo.name.Substring(5));
+            SynchObjectInfo info = new SynchObjectInfo(vo.name.Substring(FILE_PREFIX.Length));
             returnList.Add(info);
         }
         return returnList.ToArray();
@@ -614,7 +614,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         List<SynchObjectInfo> returnList = new List<SynchObjectInfo>(objectList.Count);
         foreach (VersionedObject vo in objectList)
         {
-            SynchObjectInfo info = new SynchObjectInfo(vo.name.Substring(5));
+            SynchObjectInfo info = new SynchObjectInfo(vo.name.Substring(FILE_PREFIX.Length));
             returnList.Add(info);
         }
         return returnList.ToArray();
@@ -1438,7 +1438,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         if (file == null)
             return null;
 
-        SynchObjectInfo objectInformation = new SynchObjectInfo(name.Substring(5), file.size, file.timestamp, ByteArrayToHex(file.md5).ToLower(),SynchObjectInfo.InfoType.Md5);
+        SynchObjectInfo objectInformation = new SynchObjectInfo(name.Substring(FILE_PREFIX.Length), file.size, file.timestamp, ByteArrayToHex(file.md5).ToLower(),SynchObjectInfo.InfoType.Md5);
         return objectInformation;
     }
 
@@ -2057,7 +2057,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         // Decompress into a new storage object
         byte[] buffer = new byte[1024];
         int read = 0;
-        while ((read = zipStream.Read(buffer, 0, 1024)) > 0)
+        while ((read = zipStream.Read(buffer, 0, buffer.Length)) > 0)
             rawData.Write(buffer, 0, read);
 
         zipStream.Close();
@@ -2088,7 +2088,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         byte[] keyBytes128 = pdb.GetBytes(cipher.KeySize / 8);
 
         MemoryStream encStream = new MemoryStream();
-        encStream.Write(keyBytes, 0, 32);
+        encStream.Write(keyBytes, 0, keyBytes.Length);
         encStream.Position = 0;
 
         CryptoStream aesEncrypt = new CryptoStream(
@@ -2099,7 +2099,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         int read = 0;
         byte[] keyBytes2 = new byte[48];
         MemoryStream passwordEncryptedKey = new MemoryStream(48);
-        while ((read = aesEncrypt.Read(keyBytes2, 0, 48)) > 0)
+        while ((read = aesEncrypt.Read(keyBytes2, 0, keyBytes2.Length)) > 0)
         {
             passwordEncryptedKey.Write(keyBytes2, 0, read);
         }
