@@ -29,8 +29,7 @@ class ClassFactoryBase : IClassFactory
     /// </summary>
     public virtual void CreateInstanceCore(IntPtr pUnkOuter, ref Guid riid, out IntPtr ppvObject)
     {
-        IntPtr unk = new IntPtr(0);
-        ppvObject = unk;
+        ppvObject = IntPtr.Zero;
     }
 
     public UInt32 GetClassContext()

@@ -516,7 +516,7 @@ public partial class Differ
             }
 
             // Write the instruction
-            output.Write(BitConverter.GetBytes((Int16)code), 0, 1);
+            output.Write(BitConverter.GetBytes(code), 0, 1);
             output.Write(BitConverter.GetBytes(offset), 0, offsetCode);
             output.Write(BitConverter.GetBytes(len), 0, lenCode);
         }
@@ -827,13 +827,13 @@ public partial class Differ
                     x = data[offset];
                     break;
                 case 2:
-                    x = (UInt64)BitConverter.ToUInt16(data, offset);
+                    x = BitConverter.ToUInt16(data, offset);
                     break;
                 case 4:
-                    x = (UInt64)BitConverter.ToUInt32(data, offset);
+                    x = BitConverter.ToUInt32(data, offset);
                     break;
                 case 8:
-                    x = (UInt64)BitConverter.ToUInt64(data, offset);
+                    x = BitConverter.ToUInt64(data, offset);
                     break;
                 default:
                     throw new Exception("Insufficient Bytes in the Array.");

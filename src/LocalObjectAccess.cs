@@ -39,8 +39,7 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
 
         // The worker thread starts in the constructor, so every instance must be disposed or
         // Dispose's join never happens.
-        ThreadStart threadFunc = SyncThread;
-        syncThread = new Thread(threadFunc);
+        syncThread = new Thread(SyncThread);
         syncThread.Start();
     }
 
@@ -101,11 +100,9 @@ public class LocalObjectStorage : IObjectStorage, IDisposable
 
 		FileStream fs;
 
-		string tempFile = string.Empty; 
-
 		// Data is first written to a temp file and then moved into place, so readers never see a
 		// half-written target file.
-		tempFile = Path.GetTempFileName();
+		string tempFile = Path.GetTempFileName();
 		fs = new FileStream(tempFile, FileMode.Create);
         try {
             while ((len = data.Read(buffer, 0, buffer.Length)) > 0)

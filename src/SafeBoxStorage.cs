@@ -630,8 +630,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         name = FILE_PREFIX + name;
         try
         {
-            SynchObjectInfo[] objects = null;
-            objects = base.ListObjects(name + ".{");
+            SynchObjectInfo[] objects = base.ListObjects(name + ".{");
             string[] objectList = new string[objects.Length];
 
             for (int i = 0; i < objects.Length; i++)
@@ -737,9 +736,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 NameValueCollection changesMeta = null;
                 base.GetObject(objectList[parentFile.index], out changes, out changesMeta);
                 Stream changesStream = UnzipStream(changes, true);
-                Stream combinedStream = new PatchStream(changesStream, signatureStream);
-
-                data = combinedStream;
+                data = new PatchStream(changesStream, signatureStream);
             }
         }
         catch (Exception)
@@ -774,8 +771,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         name = FILE_PREFIX + name;
         try
         {
-            SynchObjectInfo[] objects = null;
-            objects = base.ListObjects(name + ".{");
+            SynchObjectInfo[] objects = base.ListObjects(name + ".{");
             LatestObjectInfo(objects, out file, out diffFile);
             if (file == null)
             {
@@ -790,8 +786,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 base.GetObject(objects[file.index].name, out rawData, out metadata);
 
                 // Decompress if required
-                Stream combinedStream = UnzipStream(rawData, true);
-                data = combinedStream;
+                data = UnzipStream(rawData, true);
             }
             // Download both diff and data and generate resulting stream
             else
@@ -804,8 +799,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
                 NameValueCollection changesMetadata;
                 base.GetObject(objects[diffFile.index].name, out changes, out changesMetadata);
                 Stream changesStream = UnzipStream(changes, true);
-                Stream combinedStream = new PatchStream(changesStream, diffStream);
-                data = combinedStream;
+                data = new PatchStream(changesStream, diffStream);
             }
         }
         catch (Exception)
@@ -1320,7 +1314,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
             ComponentType.ObjectSignature, FILE_OBJECT_FLAGS_STANDARD, timestamp,
             signatureMD5, signatureId, newRefId, data.Length, attributes);
         NameValueCollection metadataCopy = new System.Collections.Specialized.NameValueCollection(1);
-        metadataCopy.Add("Content-Type", SIGNATURE_MARKER.ToString());
+        metadataCopy.Add("Content-Type", SIGNATURE_MARKER);
 
         // Important to not dispose the signature stream! It hasn't been read at this point!
         Stream compressedSignatureStream = ZipStream(name, signatureStream, false);
@@ -1438,8 +1432,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         if (file == null)
             return null;
 
-        SynchObjectInfo objectInformation = new SynchObjectInfo(name.Substring(FILE_PREFIX.Length), file.size, file.timestamp, ByteArrayToHex(file.md5).ToLower(),SynchObjectInfo.InfoType.Md5);
-        return objectInformation;
+        return new SynchObjectInfo(name.Substring(FILE_PREFIX.Length), file.size, file.timestamp, ByteArrayToHex(file.md5).ToLower(),SynchObjectInfo.InfoType.Md5);
     }
 
     private void PutObjectEx(string name, Stream data, NameValueCollection metadata, ref CancelContext cancelContext, FileAttributes attributes)
@@ -1507,7 +1500,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
             ComponentType.ObjectSignature, FILE_OBJECT_FLAGS_STANDARD, timestamp,
             signatureMD5, signatureId, newRefId, data.Length, attributes);
         NameValueCollection metadataCopy = new System.Collections.Specialized.NameValueCollection(1);
-        metadataCopy.Add("Content-Type", SIGNATURE_MARKER.ToString());
+        metadataCopy.Add("Content-Type", SIGNATURE_MARKER);
 
         // Important to not dispose the signature stream! It hasn't been read at this point!
         Stream compressedSignatureStream = ZipStream(name, signatureStream, false);
@@ -1656,7 +1649,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
 
     private static string BuildAttributesString(FileAttributes fa)
     {
-        ObjectAttributes attributes = (ObjectAttributes)0;
+        ObjectAttributes attributes = 0;
         if ((fa & FileAttributes.Archive) != 0)
             attributes |= ObjectAttributes.Archive;
         if ((fa & FileAttributes.Compressed) != 0)
@@ -1670,7 +1663,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         if ((fa & FileAttributes.System) != 0)
             attributes |= ObjectAttributes.System;
 
-        if ((byte)attributes == 0)
+        if (attributes == 0)
             attributes = ObjectAttributes.Normal;
 
         return ByteArrayToHex(new byte[] { (byte)attributes });
@@ -1680,7 +1673,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
     {
         byte[] attributes = HexToByteArray(attribute);
         ObjectAttributes parsedAttributes = (ObjectAttributes)attributes[0];
-        FileAttributes fileAttributes = (FileAttributes)0;
+        FileAttributes fileAttributes = 0;
         if (((byte)parsedAttributes & (byte)ObjectAttributes.Archive) != 0)
             fileAttributes |= FileAttributes.Archive;
         if (((byte)parsedAttributes & (byte)ObjectAttributes.Compressed) != 0)
@@ -1694,7 +1687,7 @@ public class SafeBoxStorage : SafeBoxRawStorage
         if (((byte)parsedAttributes & (byte)ObjectAttributes.System) != 0)
             fileAttributes |= FileAttributes.System;
 
-        if ((int)fileAttributes == 0)
+        if (fileAttributes == 0)
             fileAttributes = FileAttributes.Normal;
 
         return fileAttributes;

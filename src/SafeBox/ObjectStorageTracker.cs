@@ -251,7 +251,7 @@ namespace SafeBox
 			// storage. updated is compared as text written with Utils.DateTimeFormat on both
 			// sides.
 			cmd.CommandText = "SELECT * FROM `update_list` WHERE storageId=" + storageId.ToString() +
-					((syncId >= 0) ? " AND syncId=" + syncId.ToString() : (string)null) +
+					((syncId >= 0) ? " AND syncId=" + syncId.ToString() : null) +
 					" AND updated<" + '"' + when.ToString(Utils.DateTimeFormat) + '"';
 
 			Utils.DbgOut("Statement: " + cmd.CommandText);
@@ -310,7 +310,7 @@ namespace SafeBox
 			// Same filter as GetEntriesOlderThan: a negative syncId deletes across all syncs for
 			// the storage.
 			cmd.CommandText = "DELETE FROM `update_list` WHERE storageId=" + storageId.ToString() +
-					((syncId >= 0) ? " AND syncId=" + syncId.ToString() : (string)null) +
+					((syncId >= 0) ? " AND syncId=" + syncId.ToString() : null) +
 					" AND updated<" + '"' + when.ToString(Utils.DateTimeFormat) + '"';
 			cmd.ExecuteNonQuery();
 		}

@@ -1312,12 +1312,9 @@ namespace SafeBox
 
             Utils.DbgOut("repopulateSync for Sync Pair:  " + prefix + " before any ops.", null, false);
 
-            SynchObjectInfo[] objects = null;
-
-
             Utils.DbgOut("repopulateSync before listObjects.  prefix: " + prefix, null, false);
 
-            objects = syncLocations[index].storage.ListObjects(prefix, null, false, -1);
+            SynchObjectInfo[] objects = syncLocations[index].storage.ListObjects(prefix, null, false, -1);
 
             foreach (SynchObjectInfo objectInfo in objects)
             {
