@@ -1,17 +1,17 @@
 /// <summary>
-/// Bi-partite circular buffer: region A holds committed data at aStart with length bzSize, and
-/// region B grows from bStart in front of A with length bzRes. Reads always come from A; when A is
+/// Bi-partite circular buffer: region A holds committed data at aStart with length aSize, and
+/// region B grows from bStart in front of A with length bSize. Reads always come from A; when A is
 /// drained, B becomes A.
 /// </summary>
 public class BipBuffer {
 	private byte[] buffer;
 	private int aStart;
-	private int bzSize;
+	private int aSize;
 	private int bStart;
-	private int bzRes;
+	private int bSize;
 	private int size;
 	private int reserveStart;
-	private int reservedMarker;
+	private int reserveSize;
 
 	public BipBuffer(byte[] buffer) {
 		this.buffer = buffer;
@@ -20,7 +20,7 @@ public class BipBuffer {
 
     public void Clear()
     {
-		aStart = bzSize = bStart = bzRes = reserveStart = reservedMarker = 0;
+		aStart = aSize = bStart = bSize = reserveStart = reserveSize = 0;
 	}
 
     /// <summary>
@@ -34,7 +34,7 @@ public class BipBuffer {
 
 		// Are we currently b-buffering? In which case we know there
 		// is room because we checked when b-buffering was set up
-		if (bzRes > 0) {
+		if (bSize > 0) {
 			// Space remaining after b - in front of a
 			int spaceRemaining = SpaceRemainingBeforeA();
 
@@ -45,9 +45,9 @@ public class BipBuffer {
 				return -1;
 			}
 
-			reservedMarker = spaceRemaining;
+			reserveSize = spaceRemaining;
 			reserved = spaceRemaining;
-			reserveStart = bStart + bzRes;
+			reserveStart = bStart + bSize;
 			return reserveStart;
 		} else {
 			// Is there enough room at the end of the buffer?
@@ -69,9 +69,9 @@ public class BipBuffer {
 					spaceAfter = count;
 				}
 
-				reservedMarker = spaceAfter;
+				reserveSize = spaceAfter;
 				reserved = spaceAfter;
-				reserveStart = aStart + bzSize;
+				reserveStart = aStart + aSize;
 				return reserveStart;
 			}
 			else
@@ -84,7 +84,7 @@ public class BipBuffer {
 				if (aStart < count) {
 					count = aStart;
 				}
-				reservedMarker = count;
+				reserveSize = count;
 				reserved = count;
 				reserveStart = 0;
 				return 0;
@@ -102,51 +102,51 @@ public class BipBuffer {
 		// Are we committing any space?
 		if (count == 0) {
 			// Nope
-			reservedMarker = reserveStart = 0;
+			reserveSize = reserveStart = 0;
 			return;
 		}
 
 		// In the current buffer?
-		if (count > reservedMarker) {
+		if (count > reserveSize) {
 			// No...
-			count = reservedMarker;
+			count = reserveSize;
 		}
 
 		// Are we empty?
-		if (bzSize == 0 && bzRes == 0) {
+		if (aSize == 0 && bSize == 0) {
 			// Are empty - use the start of the buffer
 			aStart = reserveStart;
-			bzSize = count;
+			aSize = count;
 
 		    reserveStart = 0;
-			reservedMarker = 0;
+			reserveSize = 0;
 			return;
 		}
 
 		// Are we inserting at the end?
-		if (reserveStart == bzSize + aStart) {
+		if (reserveStart == aSize + aStart) {
 			// Yes
-			bzSize += count;
+			aSize += count;
 		} else {
-			bzRes += count;
+			bSize += count;
 		}
 
 	    reserveStart = 0;
-		reservedMarker = 0;
+		reserveSize = 0;
 	}
 
 	private int GetContiguousBlock(out int size) {
 		// Gets the contiguous block of committed data
 
 		// No data?
-		if (bzSize == 0) {
+		if (aSize == 0) {
 			// No block
 			size = 0;
 			return -1;
 		}
 
 		// Otherwise return the block
-		size = bzSize;
+		size = aSize;
 		return aStart;
 	}
 
@@ -157,31 +157,31 @@ public class BipBuffer {
 		// Decommits space at the start of the buffer
 
 		// Decommitting all the data?
-		if (size >= bzSize) {
+		if (size >= aSize) {
 			// The b block becomes the a block
 		    aStart = bStart;
-		    bzSize = bzRes;
+		    aSize = bSize;
 		    bStart = 0;
-		    bzRes = 0;
+		    bSize = 0;
 			return;
 		}
 
 		// Otherwise it was in the middle of the first block
-		bzSize -= size;
+		aSize -= size;
 		aStart += size;
 	}
 
 	private int GetCommittedSize() {
 		// Gets the amount of data that's been committed
 
-		return bzSize + bzRes;
+		return aSize + bSize;
 	}
 
 	private int GetReservedSize() {
 		// Gets the size of the reserved block - this is mainly for
 		// finding out the max size you can reserve
 
-		return reservedMarker;
+		return reserveSize;
 	}
 
 	private int GetBufferSize() {
@@ -191,12 +191,12 @@ public class BipBuffer {
 	}
 
     private int SpaceAfterA() {
-		return size - aStart - bzSize;
+		return size - aStart - aSize;
 	}
 
     private int SpaceRemainingBeforeA() {
 		// Free bytes between the end of B and the start of A.
-		return aStart - bStart - bzRes;
+		return aStart - bStart - bSize;
 	}
 
 }
