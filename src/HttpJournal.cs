@@ -8,16 +8,16 @@ using Amazon.S3;
 /// </summary>
 public class HttpJournal : IJournal
 {
-    AmazonS3Client df;
+    AmazonS3Client amazon;
     public HttpJournal(AmazonS3Client _amazon)
     {
-        df = _amazon;
+        amazon = _amazon;
     }
     public void Write(string username, ObjectAction Event, string Description, long size, DateTime Time,string Meta)
     {
         try
         {
-            df.authClient.WriteJournalEvent(username, Event, Description, size, Time, Meta);
+            amazon.authClient.WriteJournalEvent(username, Event, Description, size, Time, Meta);
         }
         catch (Exception)
         {
@@ -27,8 +27,7 @@ public class HttpJournal : IJournal
     {
         try
         {
-            JournalEvent[] list_journal = df.authClient.ListJournalEvents(username, marker, count);
-            return list_journal;
+            return amazon.authClient.ListJournalEvents(username, marker, count);
         }
         catch (Exception)
         {

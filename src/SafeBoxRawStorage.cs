@@ -375,7 +375,7 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
         if (!data.CanSeek)
         {
             int count = 0;
-            long count2 = 0;
+            long totalCount = 0;
             byte[] buffer = new byte[8192];
             Stream memData = new MemoryStream(8192);
             memData.Position = 0;
@@ -386,22 +386,22 @@ public class SafeBoxRawStorage : IObjectStorage, IDisposable
             while ((count = data.Read(buffer, 0, buffer.Length)) > 0)
             {
                 memData.Write(buffer, 0, count);
-                count2 += count;
+                totalCount += count;
 
                 // Once the in-memory count reaches the threshold, the memory buffer is moved to a
                 // temporary file and the rest of the source is streamed straight to disk.
-                if ((MAX_MEM_BEFORE_DISK_CACHE != -1) && (count2 >= MAX_MEM_BEFORE_DISK_CACHE))
+                if ((MAX_MEM_BEFORE_DISK_CACHE != -1) && (totalCount >= MAX_MEM_BEFORE_DISK_CACHE))
                 {
                     // DeleteOnClose removes the temporary file when the returned stream is closed.
                     fileData = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 8192, FileOptions.DeleteOnClose);
                     memData.Position = 0;
-                    // Reads are capped at the buffer size. For example, with count2 at 6000000,
+                    // Reads are capped at the buffer size. For example, with totalCount at 6000000,
                     // toCopy is 8192.
-                    int toCopy = (int)((buffer.Length <= count2) ? buffer.Length : count2);
+                    int toCopy = (int)((buffer.Length <= totalCount) ? buffer.Length : totalCount);
                     while ((count = memData.Read(buffer, 0, toCopy)) > 0)
                     {
                         fileData.Write(buffer, 0, count);
-                        count2 -= count;
+                        totalCount -= count;
                     }
 
                     while ((count = data.Read(buffer, 0, buffer.Length)) > 0)

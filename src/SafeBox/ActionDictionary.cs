@@ -68,15 +68,15 @@ namespace SafeBox
             if (this.ContainsKey(file))
             {
 
-                bool IsNew = false;
+                bool isQueued = false;
                 foreach (Action action in this[file])
                 {
                     if (action.type == type)
                     {
-                        IsNew = true;
+                        isQueued = true;
                     }
                 }
-                if (!IsNew)
+                if (!isQueued)
                 {
                     this[file].Add(new Action(type));
                 }
