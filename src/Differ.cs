@@ -29,7 +29,7 @@ public partial class Differ
         /// code.
         /// </summary>
         int reverseDiffLoader = 86;
-        int reverseDiffEnded = 86;
+        int reverseDiffCode = 86;
         byte[] buffer = new byte[1024];
 
         private const int DEFAULT_BUFFER_SIZE = 8192;
@@ -658,7 +658,7 @@ public partial class Differ
         {
             PatchReverseSetup();
             int result;
-            if (reverseDiffEnded == 0)
+            if (reverseDiffCode == 0)
             {
                 result = 0;
             }
@@ -691,7 +691,7 @@ public partial class Differ
                         this.reverseDiffLoader = 85;
                         break;
                     }
-                    this.reverseDiffLoader = this.reverseDiffEnded;
+                    this.reverseDiffLoader = this.reverseDiffCode;
                     break;
                 }
                 else
@@ -701,7 +701,7 @@ public partial class Differ
                     arrayOffset += read;
                     arrayCount -= read;
                     this.reverseDiffLength -= read;
-                    this.reverseDiffLoader = (this.reverseDiffLength == 0) ? 85 : this.reverseDiffEnded;
+                    this.reverseDiffLoader = (this.reverseDiffLength == 0) ? 85 : this.reverseDiffCode;
                 }
             }
             return total;
@@ -736,33 +736,33 @@ public partial class Differ
             {
                 // Loads the next instruction. 0 ends the patch; 65..68 are 'A'..'D' inserts and
                 // 69..84 are 'E'..'T' copies, where the old stream is positioned here.
-                reverseDiffEnded = this.delta.ReadByte();
-                if (reverseDiffEnded == 0)
+                reverseDiffCode = this.delta.ReadByte();
+                if (reverseDiffCode == 0)
                 {
                     result = false;
                 }
                 else
                 {
                     int len;
-                    if (reverseDiffEnded >= 65 && reverseDiffEnded <= 68)
+                    if (reverseDiffCode >= 65 && reverseDiffCode <= 68)
                     {
-                        len = bcnt[reverseDiffEnded - 65];
+                        len = bcnt[reverseDiffCode - 65];
                         if (this.delta.Read(buf, 0, len) < len)
                         {
                             throw new Exception("Delta file corrupt.");
                         }
                         reverseDiffLength = (long)FromBytes(buf, 0, len);
                     }
-                    else if (reverseDiffEnded >= 69 && reverseDiffEnded <= 84)
+                    else if (reverseDiffCode >= 69 && reverseDiffCode <= 84)
                     {
-                        len = bcnt[reverseDiffEnded - 69 >> 2];
+                        len = bcnt[reverseDiffCode - 69 >> 2];
                         if (this.delta.Read(buf, 0, len) < len)
                         {
                             throw new Exception("Delta file corrupt.");
                         }
                         long offset = (long)FromBytes(buf, 0, len);
                         this.oldData.Seek(offset, SeekOrigin.Begin);
-                        len = bcnt[reverseDiffEnded - 69 & 3];
+                        len = bcnt[reverseDiffCode - 69 & 3];
                         if (this.delta.Read(buf, 0, len) < len)
                         {
                             throw new Exception("Delta file corrupt.");
@@ -774,7 +774,7 @@ public partial class Differ
             else
             {
                 // Resumes the instruction that was paused when the caller's array filled.
-                reverseDiffEnded = reverseDiffLoader;
+                reverseDiffCode = reverseDiffLoader;
             }
             return result;
         }
@@ -792,15 +792,15 @@ public partial class Differ
                 toRead = (int)this.reverseDiffLength;
             }
             Stream stream = null;
-            if (reverseDiffEnded >= 65 && reverseDiffEnded <= 68)
+            if (reverseDiffCode >= 65 && reverseDiffCode <= 68)
             {
                 stream = this.delta;
             }
             else
             {
-                if (reverseDiffEnded >= 69)
+                if (reverseDiffCode >= 69)
                 {
-                    if (reverseDiffEnded <= 84)
+                    if (reverseDiffCode <= 84)
                     {
                         stream = this.oldData;
                     }
