@@ -321,7 +321,7 @@ namespace SafeBox
                 if (!syncIdIsNew)
                 {
                     // This is here to make it easy to change the sync algorithm later. If code is added
-                    // to detect sync's linking new and established sync targets then getBadSync can be removed
+                    // to detect sync's linking new and established sync targets then getBadItems can be removed
                     // and this code removed.
                     getBadItems[0] = true;
                     getBadItems[1] = true;

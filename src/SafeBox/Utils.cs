@@ -1002,11 +1002,11 @@ namespace SafeBox
         {
             try
             {
-                string Directory = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\IxroTix\SafeBox", @"Directory", string.Empty) as string;
+                string installDir = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\IxroTix\SafeBox", @"Directory", string.Empty) as string;
 
-                if (!string.IsNullOrEmpty(Directory))
+                if (!string.IsNullOrEmpty(installDir))
                 {
-                    string configFile = Directory.EndsWith(@"\") ? Directory + "SafeBox_Bkgnd.exe.config" : Directory + @"\SafeBox_Bkgnd.exe.config";
+                    string configFile = installDir.EndsWith(@"\") ? installDir + "SafeBox_Bkgnd.exe.config" : installDir + @"\SafeBox_Bkgnd.exe.config";
                     XmlDocument settingsDoc = new XmlDocument();
                     settingsDoc.Load(configFile);
 
